@@ -9,3 +9,9 @@ namespace NativeAotPlayer.Core;
 /// </summary>
 internal sealed record CommonAddressFile(
     Dictionary<string, List<CommonAddress>> Accounts);
+
+[JsonSerializable(typeof(CommonAddressFile))]
+[JsonSourceGenerationOptions(WriteIndented = true)]
+internal partial class CommonAddressJsonContext : JsonSerializerContext
+{
+}

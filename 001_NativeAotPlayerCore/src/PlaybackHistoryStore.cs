@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace NativeAotPlayer.Core;
 
@@ -134,3 +135,9 @@ public sealed class PlaybackHistoryStore
 }
 
 internal sealed record PlaybackHistoryFile(Dictionary<string, List<PlaybackHistoryEntry>> Accounts);
+
+[JsonSerializable(typeof(PlaybackHistoryFile))]
+[JsonSourceGenerationOptions(WriteIndented = true)]
+internal partial class PlaybackHistoryJsonContext : JsonSerializerContext
+{
+}

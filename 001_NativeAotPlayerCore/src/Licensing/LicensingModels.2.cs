@@ -121,7 +121,8 @@ public enum PromotionTaskStatus
     InProgress,
     Completed,
     Expired,
-    Revoked
+    Revoked,
+    Cancelled
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<PromotionUserSegment>))]

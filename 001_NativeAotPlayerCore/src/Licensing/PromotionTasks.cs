@@ -1,8 +1,5 @@
 namespace NativeAotPlayer.Core.Licensing;
 
-public enum PromotionTaskStatus { Active, Completed, Expired, Claimed, Cancelled }
-public enum PromotionBenefitStatus { Pending, Granted, Escalated, Failed, Expired }
-
 /// <summary>
 /// Progress counts toward Target, and RewardPoints and RewardSeconds describe what completing the
 /// task earns. ActivityVersion defaults to null when no version is supplied.

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text.Json;
 using NativeAotPlayer.Core.Extraction;
-using NativeAotPlayer.Core.Remux;
 
 namespace NativeAotPlayer.Core.LiveDiscovery;
 

@@ -78,7 +78,7 @@ public abstract class PlatformDiscovererBase : IPlatformDiscoverer
     protected static DiscoveryResult Result(LiveRoomAddress room, IReadOnlyList<StreamCandidate> candidates,
         string finalUrl, HttpStatusCode status, string? title, DiscoveryDiagnostics diagnostics,
         int bodyBytes = 0, Extraction.FlvExtractionResult? preferredSelection = null) =>
-        new(candidates, finalUrl, sourceSucceeded: false, challengeRequired: false)
+        new(candidates, finalUrl, HasRateLimit: false, HasChallenge: false)
         {
             Platform = room.Platform,
             RoomUrl = room.Url,
@@ -102,10 +102,10 @@ public abstract class PlatformDiscovererBase : IPlatformDiscoverer
         HttpStatusCode status = HttpStatusCode.BadGateway) =>
         Result(room, Array.Empty<StreamCandidate>(), room.Url, status, null,
             new DiscoveryDiagnostics(
-                HasRateLimit: false, HasAccessChallenge: false, ShouldRejectAsIrrelevant: false,
-                HasInitialState: false, HasLiveStreamMarker: false,
-                HasLiveStreamPlayUrls: false, HasFlvUrl: false, HasHlsUrl: false,
-                HasWebSocketUrls: false, ErrorCode: $"{errorCode}: {message}", null));
+                HasRateLimit: false, HasAccessChallenge: false, HasNoLiveStream: false,
+                HasInitialState: false, HasLiveStream: false,
+                HasPlayUrls: false, HasFlv: false, HasHls: false,
+                HasWebsocket: false, Error: $"{errorCode}: {message}", null));
 }
 
 /// <summary>Douyin discoverer built on the existing Douyin page extractor.</summary>
