@@ -5,7 +5,8 @@ public enum LivePlatform
     Douyin,
     Taobao,
     Xiaohongshu,
-    Kuaishou
+    Kuaishou,
+    Unknown
 }
 
 /// <summary>

@@ -11,4 +11,10 @@ public static class ClientErrorPresenter
     /// </summary>
     public static string Format(string userMessage, string diagnosticCode, Exception exception)
         => userMessage + "错误码：" + diagnosticCode;
+
+    /// <summary>
+    /// One line of a support report: the diagnostic code, then its detail.
+    /// </summary>
+    public static string Diagnostics(string diagnosticCode, string diagnostics)
+        => "诊断码：" + diagnosticCode + " · " + diagnostics;
 }

@@ -71,7 +71,7 @@ internal partial class MainWindow
         ApplyTrialCountdown(snapshot);
         // This is fire-and-forget. Its own guards stop overlapping dialogs when ticks arrive while
         // one is awaited.
-        _ = TryShowActivityDurationContinuationDialogAsync();
+        _ = CheckContinuationPromptAsync();
     }
 
     private void ApplyPlaybackSnapshot(PlaybackSnapshot snapshot)
@@ -86,12 +86,12 @@ internal partial class MainWindow
             playbackVm.UpdateLicenseInfo(_latestLicenseSummary, _calendarLicenseActive, _licenseTimedRemainingSeconds);
         }
 
-        var isTimedMode = snapshot.BillingMode == PlaybackBillingMode.TimedBalance;
+        var isTimedMode = snapshot.BillingMode == PlaybackBillingMode.Timed;
         BillingModeText.Text = snapshot.BillingMode switch
         {
-            PlaybackBillingMode.ActivityDuration => "当前使用到期授权，不支持暂停",
-            PlaybackBillingMode.TimedBalance when snapshot.State == PlaybackState.Paused => "计时模式已暂停，不再扣除余额",
-            PlaybackBillingMode.TimedBalance => "计时模式播放中，按实际播放秒数扣除",
+            PlaybackBillingMode.Calendar => "当前使用到期授权，不支持暂停",
+            PlaybackBillingMode.Timed when snapshot.State == PlaybackState.Paused => "计时模式已暂停，不再扣除余额",
+            PlaybackBillingMode.Timed => "计时模式播放中，按实际播放秒数扣除",
             _ => _calendarLicenseActive || _licenseTimedRemainingSeconds > 0 ? "系统会自动选择可用授权" : "暂无可用授权"
         };
         var isResumable = snapshot.State is PlaybackState.Playing or PlaybackState.Paused;
@@ -156,7 +156,7 @@ internal partial class MainWindow
             _playerMuted,
             _playerVolumePercent,
             GetPlaybackLevel(snapshot),
-            snapshot.BillingMode != PlaybackBillingMode.ActivityDuration);
+            snapshot.BillingMode != PlaybackBillingMode.Calendar);
         ApplyTrialUi(snapshot);
     }
 
@@ -188,7 +188,7 @@ internal partial class MainWindow
 
         // In timed mode the live snapshot balance is used. Otherwise the last known license
         // balance is used, since the snapshot does not deduct outside that mode.
-        var timedSeconds = snapshot.BillingMode == PlaybackBillingMode.TimedBalance
+        var timedSeconds = snapshot.BillingMode == PlaybackBillingMode.Timed
             ? snapshot.TimedRemainingSeconds
             : _licenseTimedRemainingSeconds;
         if (_freeTrialSession && timedSeconds > 0)
@@ -243,7 +243,7 @@ internal partial class MainWindow
             return;
         }
 
-        var isTimedMode = snapshot.BillingMode == PlaybackBillingMode.TimedBalance;
+        var isTimedMode = snapshot.BillingMode == PlaybackBillingMode.Timed;
         var remaining = isTimedMode ? snapshot.TimedRemainingSeconds : _licenseTimedRemainingSeconds;
         // Rounds up, so any partial minute counts as a full one. For example, 61 seconds gives 2
         // minutes and 1 second gives 1, which keeps the warning from ever reading 0 while time
@@ -255,7 +255,7 @@ internal partial class MainWindow
             // The pattern binds to the state, so this condition means the prompt is not yet shown
             // and playback is Idle or Failed. The dialog only ever appears after playback has
             // stopped.
-            if ((isTimedMode || snapshot.ErrorCode == PlaybackErrorCode.TrialExpired)
+            if ((isTimedMode || snapshot.ErrorCode == PlaybackErrorCode.TimedBalanceExhausted)
                 && !_trialEndPromptShown
                 && snapshot.State is PlaybackState.Idle or PlaybackState.Failed)
             {
@@ -263,7 +263,7 @@ internal partial class MainWindow
                 // never queue a second end-of-trial dialog while this one is open.
                 _trialEndPromptShown = true;
                 TrackEvent("trial_ended");
-                _ = ShowTrialEndDialogAsync();
+                _ = EvaluateTrialDurationReminderAsync();
             }
             return;
         }
@@ -275,7 +275,7 @@ internal partial class MainWindow
         {
             _firstRechargeOfferShown = true;
             TrackEvent("trial_recharge_offer_shown");
-            _ = ShowFirstRechargeOfferDialogAsync();
+            _ = ShowTrialExpiringDialogAsync();
         }
 
         var warningStep = _experimentAssignment.TrialWarningMinutes;
@@ -284,188 +284,9 @@ internal partial class MainWindow
         if (remainingMinutes <= warningStep && _shownTrialWarnings.Add(warningStep))
         {
             _lastTrialWarningMinute = warningStep;
-            TrackEvent("trial_warning_shown", new() { ["remaining_minutes"] = remainingMinutes.ToString() });
+            TrackEvent("trial_warning_shown", new Dictionary<string, string> { ["remaining_minutes"] = remainingMinutes.ToString() });
             SetStatus("免费体验还剩约 " + remainingMinutes + " 分钟，可提前查看套餐。");
         }
-    }
-
-    private async Task TryShowActivityDurationContinuationDialogAsync()
-    {
-        if (Volatile.Read(ref _activityDurationPromptShowing) != 0
-            || Volatile.Read(ref _activityDurationSwitchPending)
-            || ActivityDurationSuppressedByMode()
-            || _latestPlaybackSnapshot.State is not (PlaybackState.Idle or PlaybackState.Failed))
-        {
-            return;
-        }
-
-        var remainingSeconds = GetActivityRemainingSeconds(_latestLicenseSummary);
-        // While the balance is still above the low threshold, each elapsed interval opens a fresh
-        // prompt window. The threshold and deadline are armed here, and the next-prompt time is
-        // pushed out by one interval.
-        if (remainingSeconds > PlaybackLowBalanceThresholdSeconds)
-        {
-            var now = DateTime.UtcNow;
-            if (now >= _activityDurationNextPromptAt)
-            {
-                _activityDurationPromptThresholdSeconds = PlaybackLowBalanceThresholdSeconds;
-                _activityDurationPromptUntil = now.Add(ActivityDurationPromptSessionWindow);
-                _activityDurationNextPromptAt = now.Add(ActivityDurationPromptInterval);
-                return;
-            }
-        }
-
-        // Past this point the activity time is positive and at or below the low threshold.
-        if (remainingSeconds <= 0 || remainingSeconds > PlaybackLowBalanceThresholdSeconds)
-        {
-            return;
-        }
-
-        // A prompt is shown only inside a window armed earlier while the balance was still high.
-        // If the balance was never observed above the threshold, the threshold stays at 0 and no
-        // dialog appears.
-        var sessionStillEligible = _activityDurationPromptThresholdSeconds > 0
-                                   && DateTime.UtcNow < _activityDurationPromptUntil
-                                   && remainingSeconds <= _activityDurationPromptThresholdSeconds;
-        // The next-prompt time was pushed forward when the window was armed. After the interval
-        // has elapsed the session is treated as stale and no dialog is shown until a new window is
-        // armed.
-        if (!sessionStillEligible
-            || DateTime.UtcNow >= _activityDurationNextPromptAt
-            || Volatile.Read(ref _restartPromptShowing))
-        {
-            return;
-        }
-
-        // With no timed license to switch to, the pending switch is completed with a message and
-        // the prompt window is cleared, so this path does not repeat on every tick.
-        if (LicensesSelectedForPrompt(_latestLicenseSummary) is not { } continuationLicenses
-            || _latestLicenseSummary is null)
-        {
-            CompleteActivityDurationSwitch(true, "当前没有可切换的计时授权。");
-            ClearActivityDurationSessionPrompt();
-            return;
-        }
-
-        // The showing flag and the pushed-out next-prompt time are set before the await. Timer
-        // ticks during the open dialog then return early at the first guard.
-        Volatile.Write(ref _activityDurationPromptShowing, 1);
-        _activityDurationNextPromptAt = DateTime.UtcNow.Add(ActivityDurationPromptInterval);
-        var dialog = new ActivityDurationSwitchDialog(
-            PlayerUiPolicy.FormatDurationCn(remainingSeconds),
-            GetTimedLoginName(continuationLicenses))
-        {
-            XamlRoot = RootGrid.XamlRoot
-        };
-
-        try
-        {
-            if (await dialog.ShowAsync() != ContentDialogResult.Primary)
-            {
-                return;
-            }
-
-            ClearActivityDurationSessionPrompt();
-            await SwitchToTimedAfterActivityDurationAsync(
-                "邀请时长已切换为计时授权。",
-                "邀请时长切换失败，请稍后重试。该邀请时长授权仍会在到期前按天使用。",
-                "activity_duration_switch_dialog");
-        }
-        finally
-        {
-            // The flag is cleared in finally so a failed or cancelled dialog or switch never
-            // leaves prompts blocked for good.
-            Volatile.Write(ref _activityDurationPromptShowing, 0);
-        }
-    }
-
-    private async Task ShowFirstRechargeOfferDialogAsync()
-    {
-        var dialog = new ContentDialog
-        {
-            XamlRoot = RootGrid.XamlRoot,
-            Title = "还剩不足 5 分钟",
-            Content = "你的体验可能即将结束。购买时牌即可继续听，USDT 小额套餐可能更省。",
-            PrimaryButtonText = "查看继续听套餐",
-            SecondaryButtonText = "稍后",
-            DefaultButton = ContentDialogButton.Primary,
-            RequestedTheme = _themeChoice == AppTheme.Light ? ElementTheme.Light : ElementTheme.Dark
-        };
-
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-        {
-            if (SubscriptionPanel.Visibility == Microsoft.UI.Xaml.Visibility.Visible)
-            {
-                SubscriptionPanel.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-            }
-            ShowLicenseSection();
-            TrackEvent("trial_first_recharge_clicked");
-        }
-    }
-
-    private async Task ShowTrialEndDialogAsync()
-    {
-        var dialog = new ContentDialog
-        {
-            XamlRoot = RootGrid.XamlRoot,
-            Title = "你的体验已到期",
-            Content = "继续播放可购买套餐，USDT TRC20 小额套餐可能更省。",
-            PrimaryButtonText = "查看购买套餐",
-            SecondaryButtonText = "稍后",
-            DefaultButton = ContentDialogButton.Primary,
-            RequestedTheme = _themeChoice == AppTheme.Light ? ElementTheme.Light : ElementTheme.Dark
-        };
-
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-        {
-            if (SubscriptionPanel.Visibility == Microsoft.UI.Xaml.Visibility.Visible)
-            {
-                SubscriptionPanel.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-            }
-            ShowLicenseSection();
-            TrackEvent("trial_end_clicked");
-        }
-    }
-
-    private async Task TryShowActivityDurationNotificationAsync(LicenseSummary license, CancellationToken cancellationToken)
-    {
-        if (DateTime.UtcNow < _activityDurationNotificationNextAt
-            || license.ActivityRemainingSeconds <= PlaybackLowBalanceThresholdSeconds
-            || _latestPlaybackSnapshot.State is not (PlaybackState.Idle or PlaybackState.Failed)
-            || LicensesSelectedForPrompt(license) is not { } licenses)
-        {
-            return;
-        }
-
-        // The next-notification time is advanced before the toast is shown, so a failed toast
-        // still waits a full interval before it is retried.
-        _activityDurationNotificationNextAt = DateTime.UtcNow.Add(ActivityDurationPromptInterval);
-        var result = NativeAotPlayer.Core.Playback.ActivityWindowsNotifier.ShowNotification(
-            "GarneLin 邀请时长即将结束",
-            "当前邀请时长还剩 " + PlayerUiPolicy.FormatDurationCn(license.ActivityRemainingSeconds)
-            + "。可继续使用你已拥有的计时授权 " + GetTimedLoginName(licenses) + "。");
-        if (!result.IsSuccess)
-        {
-            _logger.Warning("邀请时长解绑提醒通知显示失败：" + result.Message);
-            return;
-        }
-
-        // After the toast, the code waits for the initial license load and then checks the state
-        // again. Playback may have started or the summary may have changed in the meantime, so the
-        // switch happens only while the player is still idle and the window is not cancelled.
-        await InitialLicenseTask.ConfigureAwait(true);
-        if (_latestPlaybackSnapshot.State is not (PlaybackState.Idle or PlaybackState.Failed)
-            || LicensesSelectedForPrompt(_latestLicenseSummary) is not { } continuationLicenses
-            || _latestLicenseSummary is null
-            || cancellationToken.IsCancellationRequested)
-        {
-            return;
-        }
-
-        await SwitchToTimedAfterActivityDurationAsync(
-            "邀请时长已切换为计时授权。",
-            "邀请时长切换失败，请稍后重试。该邀请时长授权仍会在到期前按天使用。",
-            "activity_duration_switch_notification");
     }
 
     private void AnimatePlayerCardReveal()

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using NativeAotPlayer.Core;
-using NativeAotPlayer.Core.Graphics;
 using NativeAotPlayer.Core.Licensing;
 using NativeAotPlayer.Core.Playback;
 using Windows.Graphics;
@@ -118,28 +117,6 @@ internal partial class MainWindow : Window, IAsyncDisposable
         {
             await RefreshLicenseAsync(cancellationToken);
         }
-    }
-
-    private async Task ChangePasswordAsync(CancellationToken cancellationToken)
-    {
-        var current = new PasswordBox { PlaceholderText = "当前密码", Style = (Style)Application.Current.Resources["BelvoDexTextBoxStyle"] };
-        var next = new PasswordBox { PlaceholderText = "新密码", Style = (Style)Application.Current.Resources["BelvoDexTextBoxStyle"] };
-        var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = "修改密码", Content = new StackPanel { Spacing = 8, Children = { current, next } }, PrimaryButtonText = "提交", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary)
-        {
-            return;
-        }
-
-        // Only the new password's length is checked locally, 8 to 72 characters inclusive; the
-        // current password is sent as entered.
-        if (next.Password.Length < 8 || next.Password.Length > 72)
-        {
-            SetStatus("新密码需为 8-72 个字符。");
-            return;
-        }
-
-        await _licenseClient.ChangePasswordAsync(current.Password, next.Password, cancellationToken);
-        SetStatus("密码已修改，请使用新密码登录。");
     }
 
     /// <summary>

@@ -96,8 +96,8 @@ internal partial class MainWindow : Window, IAsyncDisposable
         _settingsStore = settingsStore;
         // The stored UI mode is replaced with Auto for this window whatever the saved value was.
         // The other settings are kept.
-        _settings = settings with { UiMode = UiModePreference.Auto };
-        _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+        _settings = settings with { UiMode = UiModePreference.New };
+        _dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         _experimentalAudioMode = experimentalAudioMode;
         _experimentalMonoAudio = experimentalMonoAudio;
         _applicationLifetimeToken = applicationLifetimeToken;
@@ -447,7 +447,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
     {
         // The shell's address box is synced from UrlTextBox only after the paste and open attempt
         // completes.
-        await PasteClipboardUrlAsync(openImmediately: true, playOnly: false);
+        await PasteClipboardUrlAsync(openImmediately: true);
         ModernPlayerShell.Address = UrlTextBox.Text;
     }
 
@@ -536,12 +536,12 @@ internal partial class MainWindow : Window, IAsyncDisposable
             _currentPlaybackTitle,
             _latestPlaybackSnapshot.Message,
             _latestPlaybackSnapshot.CanPause,
-            state is not (PlaybackState.Idle or PlaybackState.Stopped),
+            state is not (PlaybackState.Idle or PlaybackState.Failed),
             state == PlaybackState.Paused,
             _playerMuted,
             _playerVolumePercent,
             GetPlaybackLevel(_latestPlaybackSnapshot),
-            _latestPlaybackSnapshot.BillingMode != PlaybackBillingMode.Trial);
+            _latestPlaybackSnapshot.BillingMode != PlaybackBillingMode.Calendar);
     }
 
     private void RootGrid_SizeChanged(object sender, SizeChangedEventArgs args)

@@ -5,7 +5,6 @@ using System.Net.Http.Headers;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using System.Net.Sockets;
-using GarneLinNative;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -22,10 +21,7 @@ using WinRT.Interop;
 using NativeAotPlayer.Core;
 using NativeAotPlayer.Core.Licensing;
 using NativeAotPlayer.Core.Playback;
-using NativeAotPlayer.App.WinUi.Diagnostics;
 using Microsoft.Win32;
-using Windows.Win32;
-using Windows.Win32.UI.Input.KeyboardAndMouse;
 
 namespace NativeAotPlayer.App.WinUi;
 
@@ -81,25 +77,6 @@ internal partial class MainWindow : Window, IAsyncDisposable
         }
     }
 
-    private async void ClearLocalDataButton_Click(object sender, RoutedEventArgs args)
-    {
-        // Clearing runs in a fixed order: history, common addresses, persisted logs, then consent
-        // and settings; the counts returned here feed the summary text below.
-        var historyRemoved = _playbackHistory.Clear();
-        var commonRemoved = _commonAddresses.Clear();
-        await _logger.ClearPersistedAsync();
-        // Consent is recorded and the settings saved before the check box is unticked. Nothing
-        // here writes CollectProductImprovementData, so the stored flag is whatever RecordConsent
-        // leaves in _settings.
-        UsagePolicyStore.RecordConsent(_settings, DateTimeOffset.UtcNow);
-        _settingsStore.Save(_settings);
-        ProductImprovementDataCheckBox.IsChecked = false;
-        LoadPlaybackHistory();
-        SetPlaybackAddress(string.Empty);
-        LocalDataStatusText.Text = $"已清除 {historyRemoved} 条播放历史、{commonRemoved} 个常用地址和本地日志。";
-        SetStatus("本地使用数据已清除。");
-    }
-
     private void RestoreDefaultSettingsButton_Click(object sender, RoutedEventArgs args)
     {
         // Every setting returns to its default except UiMode, which is reset to the enum's default
@@ -149,49 +126,6 @@ internal partial class MainWindow : Window, IAsyncDisposable
         LocalDataStatusText.Text = "诊断信息已导出到桌面：" + Path.GetFileName(path);
     }
 
-    private async void ChangePasswordButton_Click(object sender, RoutedEventArgs args)
-    {
-        var currentPassword = ShowPasswordPromptDialog("修改密码", "请输入当前密码。", false, out var currentPasswordText);
-        if (currentPassword is null)
-        {
-            return;
-        }
-
-        var newPassword = ShowPasswordPromptDialog("修改密码", "请输入新密码（8-128 位，且包含字母和数字）。", true, out var newPasswordText);
-        if (newPassword is null)
-        {
-            return;
-        }
-
-        // Length and character rules are checked before the confirmation comparison, so a weak
-        // password is rejected before a mismatch would be reported.
-        if (newPasswordText != null && !IsPasswordValid(newPasswordText))
-        {
-            SetStatus("新密码长度为 8-128 位，且必须包含字母和数字。");
-            return;
-        }
-
-        // The new password is compared with the account page's confirm box only when the dialog
-        // was confirmed with its primary button.
-        if (newPassword.ResultCode == ContentDialogResult.Primary
-            && newPasswordText != AccountConfirmPasswordBox.Password)
-        {
-            SetStatus("两次输入的密码不一致，请重新修改。");
-            return;
-        }
-
-        await RunLicenseOperationAsync("正在修改密码...", async cancellationToken =>
-        {
-            // The null-forgiving operator assumes the prompt returned text whenever it returned a
-            // result; the current password falls back to an empty string instead.
-            await _licenseClient.ChangePasswordAsync(currentPasswordText ?? string.Empty, newPasswordText!, cancellationToken);
-            SetStatus("密码已修改，请使用新密码重新登录。");
-            // After a successful change the session is handled as a licence session error, which
-            // ends the current sign-in so the user must log in again.
-            await HandleLicenseSessionErrorAsync();
-        });
-    }
-
     private async void ManageDevicesButton_Click(object sender, RoutedEventArgs args)
     {
         await ShowDeviceManagementDialogAsync();
@@ -199,29 +133,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
 
     private async Task ShowDeviceManagementDialogAsync()
     {
-        await RunLicenseOperationAsync("正在加载设备...", async cancellationToken =>
-        {
-            // The device list is copied into an ObservableCollection so the dialog's ListView can
-            // track later changes to the collection.
-            var devices = new ObservableCollection<LicenseDevice>((await _licenseClient.GetDevicesAsync(cancellationToken)).Devices);
-            var list = new ListView
-            {
-                SelectionMode = ListViewSelectionMode.None,
-                Height = 360,
-                Width = 600
-            };
-            list.ItemsSource = devices;
-            // The item template is looked up in application resources by key; a missing key throws
-            // when the dialog opens.
-            list.ItemTemplate = (DataTemplate)Microsoft.UI.Xaml.Application.Current.Resources["BelvoDexDeviceListTemplate"];
-            await ShowDialogAsync(new ContentDialog
-            {
-                Title = "授权设备",
-                Content = list,
-                CloseButtonText = "关闭",
-                XamlRoot = RootGrid.XamlRoot
-            });
-        }, false, null);
+        await RunLicenseOperationAsync("正在加载设备...", ManageDevicesAsync, false, null);
     }
 
     private async void ContactSupportButton_Click(object sender, RoutedEventArgs args)
@@ -232,7 +144,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
         diagnostics.AppendLine($"抓流引擎：{GetBrowserEngineLabel(_options.BrowserEngine)}");
         diagnostics.AppendLine($"播放状态：{_coordinator.Snapshot.State}");
         diagnostics.AppendLine("播放阶段：" + _coordinator.Snapshot.Message);
-        if (_licensePresentation.HasAccess)
+        if (_latestLicenseSummary?.IsValid == true)
         {
             diagnostics.AppendLine(ClientErrorPresenter.Diagnostics("P-SUPPORT-001", diagnostics: "hasAccess=true"));
         }
@@ -292,12 +204,12 @@ internal partial class MainWindow : Window, IAsyncDisposable
         _ignoreBrowserEngineSelection = true;
         // Index 1 is the external engine item and index 0 the automatic item; any engine other
         // than External maps to 0.
-        BrowserEngineComboBox.SelectedIndex = engine == BrowserEngine.External ? 1 : 0;
+        BrowserEngineComboBox.SelectedIndex = engine == BrowserEngine.ExternalCdp ? 1 : 0;
         _ignoreBrowserEngineSelection = false;
     }
 
     private static string GetBrowserEngineLabel(BrowserEngine engine)
-        => engine == BrowserEngine.External
+        => engine == BrowserEngine.ExternalCdp
             ? "外部 Chrome/Edge CDP"
             : "自动模式（HTTP + 外部 Chrome/Edge CDP）";
 
@@ -395,7 +307,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
 
     private async void PasteUrlButton_Click(object sender, RoutedEventArgs args)
     {
-        await PasteClipboardUrlAsync(allowPlaybackStart: true);
+        await PasteClipboardUrlAsync(openImmediately: true);
     }
 
     private void ClearUrlButton_Click(object sender, RoutedEventArgs args)
@@ -539,7 +451,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
         // register mode.
         if (_loginPasswordResetMode)
         {
-            SetLoginMode(registerMode: false);
+            SetLoginMode(register: false);
             return;
         }
 
@@ -641,7 +553,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
     {
         if (_accountPasswordResetMode)
         {
-            SetAccountMode(registerMode: false);
+            SetAccountMode(register: false);
             return;
         }
 
@@ -709,49 +621,6 @@ internal partial class MainWindow : Window, IAsyncDisposable
         _ = SendAccountVerificationCodeAsync();
     }
 
-    private async void LogoutButton_Click(object sender, RoutedEventArgs args)
-    {
-        // Logging out while starting, playing or paused asks for confirmation first; declining
-        // leaves both the session and playback unchanged.
-        if (_playbackState == ClientPlaybackState.Starting
-            || _playbackState == ClientPlaybackState.Playing
-            || _playbackState == ClientPlaybackState.Paused)
-        {
-            var choice = await ShowDialogAsync(new ContentDialog
-            {
-                Title = "退出账号并停止当前播放？",
-                Content = "停止当前播放并退出登录？",
-                DefaultButton = ContentDialogButton.Close,
-                PrimaryButtonText = "退出账号并停止播放",
-                CloseButtonText = "取消",
-                XamlRoot = RootGrid.XamlRoot
-            });
-            if (choice != ContentDialogResult.Primary)
-            {
-                return;
-            }
-
-            StartStop();
-            // A short pause after starting the stop gives it time to begin before local playback
-            // state is reset below.
-            await Task.Delay(120);
-        }
-
-        _playbackState = ClientPlaybackState.Ready;
-        _uiState = ClientUiState.Idle;
-        _playbackTimer.Stop();
-        _streamProgressHistory.Clear();
-        _startupProofStatus = "就绪";
-        _networkSignalStatus = "就绪";
-        // Stopping the coordinator is not awaited; logout continues while it completes.
-        _ = _coordinator.StopAsync();
-        await _licenseClient.LogoutAsync();
-        TrackEvent("client_logout_completed");
-        await ResetLicensePresentationAsync();
-        ApplyLoginGateState();
-        NavigateToPage(LoginPageName);
-    }
-
     private void QueryLicenseButton_Click(object sender, RoutedEventArgs args)
     {
         StartQueryLicense();
@@ -807,52 +676,6 @@ internal partial class MainWindow : Window, IAsyncDisposable
     {
         NavigateToPage("Promotion");
         SetStatus("已打开推广中心。");
-    }
-
-    private async void DeviceStatusButton_Click(object sender, RoutedEventArgs args)
-    {
-        try
-        {
-            // The licence client is configured before every device query so the request uses the
-            // current settings.
-            ConfigureLicenseClient();
-            var device = await _licenseClient.GetCurrentDeviceAsync(CancellationToken.None);
-            // RoleLabel is converted with the current culture before being shown in the account
-            // role text.
-            AccountRoleText.Text = device.Device.RoleLabel.ToString(CultureInfo.CurrentCulture);
-            var dialog = new ContentDialog
-            {
-                Title = device.Device.IsCurrent ? "当前设备状态" : "设备状态",
-                Content = new StackPanel
-                {
-                    Spacing = 8,
-                    Children =
-                    {
-                        CreateDetailRow("设备名称", device.Device.DisplayName),
-                        CreateDetailRow("设备 ID", "finger \u2022\u2022\u2022\u2022\u2022\u2022\u2022\u2022 " + device.Device.DeviceIdSuffix),
-                        CreateDetailRow("设备角色", device.Device.RoleLabel),
-                        CreateDetailRow("首次识别", LicenseFormatter.FormatDate(device.Device.FirstSeenAt, "首次登录时保存")),
-                        CreateDetailRow("最近登录", LicenseFormatter.FormatDate(device.Device.LastSeenAt, "刚刚确认")),
-                        CreateDetailRow("安全提示", device.Device.SecurityReminder)
-                    }
-                },
-                CloseButtonText = "关闭",
-                PrimaryButtonText = "管理设备",
-                XamlRoot = RootGrid.XamlRoot
-            };
-            if (await ShowDialogAsync(dialog) == ContentDialogResult.Primary)
-            {
-                await ShowDeviceManagementDialogAsync();
-            }
-        }
-        catch (LicenseClientException exception)
-        {
-            SetStatus("无法刷新账号状态：" + exception.Message);
-        }
-        catch (Exception exception) when (exception is NativeAotPlayer.Core.SecretStorageException or System.Net.Http.HttpRequestException)
-        {
-            SetStatus("设备状态暂时无法确认，请稍后重试。");
-        }
     }
 
     private static StackPanel CreateDetailRow(string label, string value)

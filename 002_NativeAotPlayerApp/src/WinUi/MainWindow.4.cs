@@ -7,10 +7,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.UI;
-using NativeAotPlayer.App.ViewModels;
 using NativeAotPlayer.Core;
-using NativeAotPlayer.Core.Diagnostics;
-using NativeAotPlayer.Core.DisplayProjection;
 using NativeAotPlayer.Core.Playback;
 
 namespace NativeAotPlayer.App.WinUi;
@@ -53,11 +50,38 @@ internal partial class MainWindow : Window, IAsyncDisposable
         }
     }
 
+    private async Task ShowTrialExpiringDialogAsync()
+    {
+        // Skipped after disposal or before the window has a XamlRoot, since the dialog could not
+        // be shown.
+        if (_disposed || RootGrid.XamlRoot is null)
+        {
+            return;
+        }
+
+        var dialog = new ContentDialog
+        {
+            XamlRoot = RootGrid.XamlRoot,
+            Title = "免费体验即将结束",
+            Content = "感谢体验！现在开通会员可享新用户首充 6 折优惠，继续播放不受限。",
+            PrimaryButtonText = "立即解锁首充优惠",
+            CloseButtonText = "稍后再说",
+            DefaultButton = ContentDialogButton.Primary
+        };
+
+        var result = await dialog.ShowAsync();
+        if (result == ContentDialogResult.Primary)
+        {
+            TrackEvent("trial_recharge_offer_clicked");
+            NavigateToPage("License");
+        }
+    }
+
     /// <summary>
     /// Displays the Alipay QR code in-app and polls the order status while the dialog is open.
     /// Closing the dialog stops the polling.
     /// </summary>
-    private async Task ShowPaymentOrderDialogAsync(
+    private async Task ShowPaymentQrDialogAsync(
         Core.Licensing.PaymentOrder order,
         CancellationToken applicationCancellationToken)
     {
@@ -295,7 +319,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
         }
     }
 
-    private async Task ToggleModernPausePlaybackIndependentAsync()
+    private async Task TogglePauseResumeAsync()
     {
         // Both pause buttons are disabled for the whole operation so a second click cannot start
         // an overlapping pause or resume.
@@ -306,7 +330,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
         {
             // Only the PausedTimedLive state resumes; every other state, including ones that are
             // not playing, is treated as a pause request.
-            if (_latestPlaybackSnapshot.State == PlaybackState.PausedTimedLive)
+            if (_latestPlaybackSnapshot.State == PlaybackState.Paused)
             {
                 SetStatus("正在恢复计时播放...");
                 await _coordinator.ResumeAsync(_lifetimeCts.Token);

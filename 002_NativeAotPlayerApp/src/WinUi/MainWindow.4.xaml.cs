@@ -22,13 +22,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
-using NativeAotPlayer.Core.Diagnostics;
-using NativeAotPlayer.Core.Domain;
 using NativeAotPlayer.Core.Licensing;
-using NativeAotPlayer.Core.Media;
-using NativeAotPlayer.Core.Orchestration;
-using NativeAotPlayer.Core.Parsing;
-using NativeAotPlayer.Core.Queue;
 using Windows.Storage;
 using UiColor = Windows.UI.Color;
 
@@ -573,7 +567,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
                 // The licence is refreshed before payment plans and navigation, so the gate state
                 // applied below reflects the new account.
                 var offlineStatus = await RefreshLicenseAsync(cancellationToken);
-                await TryShowActivityDurationNotificationAsync(offlineStatus, cancellationToken);
+                await SyncAssignedPromotionMessagesAsync(offlineStatus, cancellationToken);
                 await RefreshPaymentProductsAsync(cancellationToken);
                 RunOnUi(() =>
                 {

@@ -117,7 +117,7 @@ internal partial class MainWindow
             // Licence, activity notice and plans are refreshed in that order before the UI leaves
             // the account page, so the playback page opens with current entitlements.
             var license = await RefreshLicenseAsync(cancellationToken);
-            await TryShowActivityDurationNotificationAsync(license, cancellationToken);
+            await SyncAssignedPromotionMessagesAsync(license, cancellationToken);
             await RefreshPaymentProductsAsync(cancellationToken);
             RunOnUi(() =>
             {

@@ -32,7 +32,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
 		// to the stronger warning.
 		bool isPlaybackSession =
 			state != PlaybackState.Idle &&
-			state != PlaybackState.Stopped;
+			state != PlaybackState.Failed;
 		// 如果正在播放，退出后将立即停止并清除登录状态。
 		// 如果未播放，仅询问是否退出账号。
 		var dialog = new ContentDialog
@@ -200,7 +200,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
 				this.PlayerTitleText.Text = this._currentPlaybackTitle;
 				// Switch to the status page only when the stream is already streaming, so a
 				// session that is still connecting stays on the current page.
-				if (this._coordinator.Snapshot.State == PlaybackState.Streaming)
+				if (this._coordinator.Snapshot.State == PlaybackState.Playing)
 				{
 					this.ModernPlayerShell.OpenPlaybackStatusPage();
 				}
@@ -282,7 +282,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
 			CloseButtonText = "关闭",
 		};
 		// A finished purchase closes the dialog itself, so the user does not have to press close.
-		void BalanceControl_PurchaseCompleted(object sender, EventArgs e) => dialog.Hide();
+		void BalanceControl_PurchaseCompleted(object sender, EventArgs e) => CompleteBalancePurchase(dialog);
 		balanceControl.PurchaseCompleted += BalanceControl_PurchaseCompleted;
 		balanceControl.StartFlow(product, timedHours, suggestion);
 		try

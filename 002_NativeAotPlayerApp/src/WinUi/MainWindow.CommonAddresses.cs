@@ -3,13 +3,9 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using NativeAotPlayer.App.WinUi.Controls;
 using NativeAotPlayer.Core;
 using NativeAotPlayer.Core.Licensing;
 using NativeAotPlayer.Core.Playback;
-using NativeAotPlayer.Core.Update;
-using NativeAotPlayer.Core.Video;
-using NativeAotPlayer.Settings;
 using System;
 using System.Runtime.InteropServices;
 using Windows.Foundation;
@@ -235,7 +231,7 @@ partial class MainWindow
         PlaybackState state = _coordinator.Snapshot.State;
         // Any session that is neither stopped nor in error is stopped before the new address
         // opens.
-        if (state is not PlaybackState.Stopped and not PlaybackState.Error)
+        if (state is not PlaybackState.Idle and not PlaybackState.Failed)
         {
             await StopAsync();
         }

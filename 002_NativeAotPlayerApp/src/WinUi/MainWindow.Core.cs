@@ -4,16 +4,10 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using NativeAotPlayer.App.WinUi.Shell;
 using NativeAotPlayer.Core;
-using NativeAotPlayer.Core.Diagnostics;
 using NativeAotPlayer.Core.Licensing;
 using NativeAotPlayer.Core.Logging;
-using NativeAotPlayer.Core.Parser;
 using NativeAotPlayer.Core.Playback;
-using NativeAotPlayer.Core.Security;
-using NativeAotPlayer.Core.Updates;
-using NativeAotPlayer.Interop;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -456,7 +450,7 @@ internal sealed partial class MainWindow
         }
         else
         {
-            await ShowBalanceRechargeDialogAsync(product, timedHours, suggestion);
+            await OpenStepRechargeAsync(product, timedHours, suggestion);
         }
 
         // True is returned whether or not the user finished paying. The caller resumes playback
@@ -464,20 +458,16 @@ internal sealed partial class MainWindow
         return true;
     }
 
-    /// <summary>跳转购买页后待自动选中的方案 ProductCode，由
-    /// <see cref="ApplyPendingPurchaseSelection"/> 匹配并清空。</summary>
-    private string? _pendingPurchaseProductCode;
-
     private async Task ConfirmAndPurchaseWithBalanceAsync(PaymentProduct product, int? timedHours, RechargeSuggestion suggestion)
     {
         var dialog = new ContentDialog
         {
             Title = "余额充足，确认支付",
-            Content = $"剩余可用额度：¥{suggestion.BalanceAmount:0.00}\n本次支付：¥{suggestion.ProductAmount:0.00}\n支付后剩余额度：¥{System.Math.Max(0, suggestion.BalanceAmount - suggestion.ProductAmount):0.00}",
+            Content = $"剩余可用额度：¥{suggestion.Balance:0.00}\n本次支付：¥{suggestion.ProductAmount:0.00}\n支付后剩余额度：¥{System.Math.Max(0, suggestion.Balance - suggestion.ProductAmount):0.00}",
             PrimaryButtonText = "确认支付",
             CloseButtonText = "取消",
             XamlRoot = RootGrid.XamlRoot,
-            RequestedTheme = (_themeStore.Load()?.Mode ?? "dark") == "light" ? ElementTheme.Light : ElementTheme.Dark
+            RequestedTheme = RootGrid.ActualTheme
         };
 
         // V2 埋点：当服务器判定额度可全额支付时弹出确认弹窗。
@@ -488,7 +478,7 @@ internal sealed partial class MainWindow
         // session cannot continue.
         if (result != ContentDialogResult.Primary)
         {
-            StopPlayback();
+            StartStop();
             TrackEvent("payment_interrupted_playback_stopped", null);
             SetStatus("支付已取消，直播流已断开。");
             return;
@@ -534,7 +524,7 @@ internal sealed partial class MainWindow
                 var suggestion = await _licenseClient.GetRechargeSuggestionAsync(product.ProductCode, timedHours, cancellationToken);
                 if (!suggestion.CanPurchaseWithBalance)
                 {
-                    await ShowBalanceRechargeDialogAsync(product, timedHours, suggestion);
+                    await OpenStepRechargeAsync(product, timedHours, suggestion);
                 }
             }
             catch (Exception exception2) when (exception2 is LicenseClientException or HttpRequestException or JsonException)
@@ -556,132 +546,6 @@ internal sealed partial class MainWindow
         {
             _logger.Error("余额购买响应格式无效。", exception);
             SetErrorStatus("支付服务器返回了无效数据，请稍后重试。");
-        }
-    }
-
-    private async Task ShowBalanceRechargeDialogAsync(PaymentProduct product, int? timedHours, RechargeSuggestion suggestion)
-    {
-        var cancellationToken = _lifetimeCts.Token;
-        // When the server gives no recommended option, the minimum recharge amount is used for
-        // both the text and the primary button.
-        var recommendedRechargeAmount = suggestion.RecommendedRechargeOption?.RechargeAmount ?? suggestion.MinimumRechargeAmount;
-        var dialog = new ContentDialog
-        {
-            Title = $"继续支付 ¥{suggestion.ProductAmount:0.00}",
-            Content = new StackPanel
-            {
-                Spacing = 12,
-                Children =
-                {
-                    new TextBlock { Text = $"剩余可用额度：¥{suggestion.BalanceAmount:0.00}", TextWrapping = TextWrapping.Wrap },
-                    new TextBlock { Text = $"本次支付：¥{suggestion.ProductAmount:0.00}", TextWrapping = TextWrapping.Wrap },
-                    new TextBlock { Text = $"推荐充值金额：¥{recommendedRechargeAmount:0.00}", TextWrapping = TextWrapping.Wrap },
-                    new TextBlock { Text = $"最大可充值：¥{suggestion.MaxRechargeAmount:0.00}", TextWrapping = TextWrapping.Wrap }
-                }
-            },
-            PrimaryButtonText = $"充值 ¥{recommendedRechargeAmount:0.00}",
-            SecondaryButtonText = $"自定义充值（最高 ¥{suggestion.MaxRechargeAmount:0.00}）",
-            CloseButtonText = "取消",
-            XamlRoot = RootGrid.XamlRoot,
-            RequestedTheme = (_themeStore.Load()?.Mode ?? "dark") == "light" ? ElementTheme.Light : ElementTheme.Dark
-        };
-
-        // V2 埋点：余额不足子路径的选择弹窗。两个选项对应不同加购意图强度：
-        // recommended=系统按需求自动算的金额（低门槛），custom=用户主动输入更大金额。
-        // 这份分类正是"分步充值"转化漏斗的核心入口统计。
-        TrackEvent("balance_recharge_dialog_shown", new Dictionary<string, string>
-        {
-            ["recommended_amount"] = recommendedRechargeAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
-            ["max_recharge_amount"] = suggestion.MaxRechargeAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
-        });
-
-        var currentSuggestion = suggestion;
-
-        // The loop keeps the recharge choice open. "Back" from the custom amount dialog, an
-        // out-of-range amount, or an insufficient-balance reply all show the main dialog again.
-        // Only a QR order that was shown, a network error or a cancel leaves the loop.
-        while (true)
-        {
-            var result = await dialog.ShowAsync();
-
-            // This defaults to the recommended amount, so the primary button recharges that value
-            // with no extra input.
-            var rechargeAmount = recommendedRechargeAmount;
-            if (result == ContentDialogResult.Secondary)
-            {
-                var amountBox = new NumberBox
-                {
-                    Minimum = 0.01,
-                    SmallChange = 1,
-                    LargeChange = 10,
-                    SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact,
-                    AcceptsExpression = false,
-                    PlaceholderText = $"输入充值金额（¥{currentSuggestion.MaxRechargeAmount:0.00} 上限）"
-                };
-                var customDialog = new ContentDialog
-                {
-                    Title = "自定义充值",
-                    Content = amountBox,
-                    PrimaryButtonText = "确认",
-                    CloseButtonText = "返回",
-                    XamlRoot = RootGrid.XamlRoot,
-                    RequestedTheme = (_themeStore.Load()?.Mode ?? "dark") == "light" ? ElementTheme.Light : ElementTheme.Dark
-                };
-
-                var customResult = await customDialog.ShowAsync();
-                // NumberBox.Value is a double and is NaN when the box is empty. NaN fails both
-                // comparisons, so an empty box goes back to the choice dialog instead of being
-                // cast to decimal.
-                if (customResult == ContentDialogResult.Primary
-                    && amountBox.Value >= 0.01
-                    && amountBox.Value <= (double)currentSuggestion.MaxRechargeAmount)
-                {
-                    // The double-to-decimal cast can carry binary rounding. For example, 12.3
-                    // typed in becomes the nearest decimal of the stored double.
-                    rechargeAmount = (decimal)amountBox.Value;
-                }
-                else
-                {
-                    continue;
-                }
-            }
-            else if (result != ContentDialogResult.Primary)
-            {
-                SetStatus("充值已取消");
-                break;
-            }
-
-            SetStatus("正在手动充值...");
-            try
-            {
-                // V2 埋点：字段显式使用 InvariantCulture，避免欧洲等地区习惯性使用逗号作小数点
-                // 导致指标在跨地区聚合时失真。选择两档定价（recommended/custom）已先埋过 _dialog_shown
-                // 事件，这里给分拆到独立金额字段，便于按显式/随手充值分组算转化率。
-                TrackEvent("balance_recharge_paid", new Dictionary<string, string>
-                {
-                    ["recharge_amount"] = rechargeAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
-                    ["payment_channel"] = "default"
-                });
-                // The recharge goes only through Alipay here, while the event records "default" as
-                // the channel.
-                var rechargeOrder = await _licenseClient.CreateBalanceRechargeOrderAsync(RechargeChannel.Alipay, rechargeAmount, cancellationToken);
-                await ShowPaymentQrDialogAsync(rechargeOrder, cancellationToken);
-                // After the QR dialog closes, the loop ends whether or not the recharge was paid.
-                // The user returns to confirm the purchase themselves.
-                break;
-            }
-            catch (LicenseClientException exception) when (exception.ApiCode == "Licensing:InsufficientBalance")
-            {
-                // 余额不足时回到充值选择弹窗，其他授权错误交给调用方处理。
-                _logger.Error("余额不足，继续充值。", exception);
-                continue;
-            }
-            catch (HttpRequestException exception)
-            {
-                _logger.Error("充值失败。", exception);
-                SetErrorStatus("充值失败，请检查网络后重试。");
-                break;
-            }
         }
     }
 
@@ -719,7 +583,7 @@ internal sealed partial class MainWindow
 
             // ExpiresAt is compared with UtcNow, so the server time is treated as UTC. A pending
             // order past its expiry stops polling even if the server has not closed it yet.
-            if (order.Status is PaymentOrderStatus.Closed or PaymentOrderStatus.Expired || order.ExpiresAt <= DateTime.UtcNow)
+            if (order.Status is PaymentOrderStatus.Cancelled or PaymentOrderStatus.Expired || order.ExpiresAt <= DateTime.UtcNow)
             {
                 RunOnUi(() =>
                 {

@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Windows.ApplicationModel.Resources;
 using NativeAotPlayer.Core;
-using NativeAotPlayer.Core.AvPlayerHelper;
 using NativeAotPlayer.Core.Licensing;
 using NativeAotPlayer.Core.Playback;
 using Windows.ApplicationModel.DataTransfer;
@@ -97,7 +96,7 @@ internal partial class MainWindow
             }
             else
             {
-                _ = ApplyAnnouncementImageAsync(item, result.Data);
+                _ = SetAnnouncementImageAsync(result.Data, item);
             }
         }
     }
@@ -109,6 +108,97 @@ internal partial class MainWindow
         // Drains results still queued so none of them land on the rebuilt list.
         while (_pendingAnnouncementImages.TryDequeue(out _))
         {
+        }
+    }
+
+    /// <summary>
+    /// Reads the public announcement in the background and shows its text and images. A newer load
+    /// makes an older one stale through _announcementGeneration; each image is downloaded on its own
+    /// and reaches the UI through _pendingAnnouncementImages.
+    /// </summary>
+    private void StartAnnouncementLoad()
+    {
+        var generation = Interlocked.Increment(ref _announcementGeneration);
+        _ = Task.Run(async () =>
+        {
+            ClientAnnouncement? announcement = null;
+            string? error = null;
+            try
+            {
+                var published = await _licenseClient.GetAnnouncementAsync(_lifetimeCts.Token);
+                announcement = published.IsPublished ? published.ClientContent : null;
+            }
+            catch (OperationCanceledException) when (_lifetimeCts.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception exception) when (exception is LicenseClientException or HttpRequestException or System.Text.Json.JsonException)
+            {
+                _logger.Error("读取公告失败。", exception);
+                error = "公告暂时无法加载。";
+            }
+
+            lock (_announcementSync)
+            {
+                _pendingAnnouncement = announcement;
+                _pendingAnnouncementError = error;
+            }
+
+            RunOnUi(() => ShowPendingAnnouncement(generation));
+        });
+    }
+
+    private void ShowPendingAnnouncement(int generation)
+    {
+        ClientAnnouncement? announcement;
+        string? error;
+        lock (_announcementSync)
+        {
+            announcement = _pendingAnnouncement;
+            error = _pendingAnnouncementError;
+        }
+
+        if (generation != _announcementGeneration)
+        {
+            return;
+        }
+
+        ClearAnnouncementImages();
+        AnnouncementText.Text = AnnouncementMarqueeText.Text = announcement?.Text ?? error ?? string.Empty;
+        AnnouncementCard.Visibility = announcement is null ? Visibility.Collapsed : Visibility.Visible;
+        AnnouncementEmptyText.Visibility = announcement is null ? Visibility.Visible : Visibility.Collapsed;
+        foreach (var image in announcement?.Images ?? [])
+        {
+            var item = new AnnouncementImageItem
+            {
+                Image = new Image { MaxHeight = MaxAnnouncementImageHeight, Visibility = Visibility.Collapsed },
+                Fallback = new TextBlock { Text = "正在加载公告图片...", TextWrapping = TextWrapping.Wrap },
+                FallbackText = string.IsNullOrWhiteSpace(image.Alt) ? "公告图片暂时无法显示。" : image.Alt
+            };
+            var index = _announcementImages.Count;
+            _announcementImages.Add(item);
+            AnnouncementImagesPanel.Children.Add(item.Image);
+            AnnouncementImagesPanel.Children.Add(item.Fallback);
+            _ = Task.Run(async () =>
+            {
+                byte[]? data = null;
+                try
+                {
+                    // Only https images are fetched; DownloadAnnouncementImageAsync caps the size.
+                    if (Uri.TryCreate(image.Url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps)
+                    {
+                        data = await DownloadAnnouncementImageAsync(uri, _lifetimeCts.Token);
+                    }
+                }
+                catch (Exception exception) when (exception is HttpRequestException or InvalidDataException or IOException or OperationCanceledException)
+                {
+                    _logger.Error("公告图片下载失败。", exception);
+                }
+
+                // A null Data shows the fallback text in ApplyPendingAnnouncementImages.
+                _pendingAnnouncementImages.Enqueue(new PendingAnnouncementImage(generation, index, data!, item.FallbackText));
+                RunOnUi(ApplyPendingAnnouncementImages);
+            });
         }
     }
 
@@ -225,7 +315,7 @@ internal partial class MainWindow
 
             if (_dispatcherQueue.HasThreadAccess)
             {
-                await ShowErrorDialogOnUiAsync(message);
+                await ShowErrorAsync(message);
                 return;
             }
 
@@ -237,7 +327,7 @@ internal partial class MainWindow
                 {
                     try
                     {
-                        await ShowErrorDialogOnUiAsync(message);
+                        await ShowErrorAsync(message);
                     }
                     finally
                     {
@@ -257,6 +347,61 @@ internal partial class MainWindow
         finally
         {
             _errorDialogLock.Release();
+        }
+    }
+
+    private async Task ShowErrorAsync(string message)
+    {
+        // Without a XamlRoot a ContentDialog cannot be shown, so the message is only logged.
+        if (RootGrid.XamlRoot is null)
+        {
+            _logger.Error($"错误弹窗暂时无法显示：{message}");
+            return;
+        }
+
+        _logger.Error($"UI 错误提示：{message}");
+
+        // The refresh choices appear only when playback has failed and an address is present;
+        // otherwise the primary button copies the message.
+        var canRefreshAddress = _latestPlaybackSnapshot.State == PlaybackState.Failed
+            && !string.IsNullOrWhiteSpace(UrlTextBox.Text);
+        var dialog = new ContentDialog
+        {
+            XamlRoot = RootGrid.XamlRoot,
+            Title = "AudioX 提示",
+            Content = new ScrollViewer
+            {
+                MaxHeight = 260,
+                Content = new TextBlock
+                {
+                    Text = message,
+                    Style = (Style)Application.Current.Resources["BelvoDexBodyTextStyle"],
+                    TextWrapping = TextWrapping.Wrap
+                }
+            },
+            PrimaryButtonText = canRefreshAddress ? "重新解析" : "复制错误信息",
+            SecondaryButtonText = canRefreshAddress ? "更换链接" : null,
+            CloseButtonText = "知道了",
+            DefaultButton = ContentDialogButton.Primary
+        };
+
+        var result = await dialog.ShowAsync();
+        if (canRefreshAddress && result == ContentDialogResult.Primary)
+        {
+            SetStatus("正在重新解析当前直播地址...");
+            // Reopens the same address so it is resolved again.
+            StartOpen();
+        }
+        else if (canRefreshAddress && result == ContentDialogResult.Secondary)
+        {
+            // Clears the failed address and moves focus so a new link can be pasted straight away.
+            SetPlaybackAddress(string.Empty);
+            FocusPlaybackAddress();
+            SetStatus("已清空失效地址，请粘贴新的直播链接。");
+        }
+        else if (!canRefreshAddress && result == ContentDialogResult.Primary)
+        {
+            CopyErrorMessageToClipboard(message);
         }
     }
 

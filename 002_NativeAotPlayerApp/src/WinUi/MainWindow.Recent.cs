@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using NativeAotPlayer.App.WinUi.Controls;
 using NativeAotPlayer.Core;
 using NativeAotPlayer.Core.Licensing;
 using Windows.ApplicationModel.DataTransfer;

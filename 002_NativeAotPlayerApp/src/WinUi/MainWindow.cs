@@ -1,8 +1,5 @@
 using NativeAotPlayer.App;
-using NativeAotPlayer.App.Live;
-using NativeAotPlayer.App.WindowManagement;
 using NativeAotPlayer.Core;
-using NativeAotPlayer.Core.Dialogs;
 using NativeAotPlayer.Core.Licensing;
 using NativeAotPlayer.Core.Logging;
 using NativeAotPlayer.Core.Playback;
@@ -150,7 +147,7 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
         var state = _coordinator.Snapshot.State;
         // Opening is allowed only from Stopped or Failed, so a new room never starts on top of one
         // that is still loading or playing.
-        var canOpen = state is PlaybackState.Stopped or PlaybackState.Failed;
+        var canOpen = state is PlaybackState.Idle or PlaybackState.Failed;
         if (!canOpen)
         {
             _ = Interlocked.Exchange(ref _openRequestPending, 0);
@@ -206,11 +203,11 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
         _currentPlaybackTitle = null;
         // Fire-and-forget: exceptions are handled inside OpenAsync. The snapshot is applied right
         // away so the UI reflects the state before the async work runs.
-        _ = OpenAsync(
+        _ = OpenPlaybackAsync(
             normalizedUrl,
-            saveCommonAddress,
+            includeVideo,
             shareTitle,
-            includeVideo);
+            saveCommonAddress);
         ApplyPlaybackSnapshot(_coordinator.Snapshot);
     }
 
@@ -226,90 +223,6 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
         StopButton.IsEnabled = false;
         PlayerStopButton.IsEnabled = false;
         _ = StopAsync();
-    }
-
-    private async Task OpenAsync(
-        string url,
-        bool saveCommonAddress,
-        string? shareTitle,
-        bool includeVideo)
-    {
-        try
-        {
-            // Licence state is refreshed before the trial check, because
-            // PrepareTrialForPlaybackAsync decides from _freeTrialAvailable,
-            // _calendarLicenseActive and _licenseTimedRemainingSeconds set here.
-            await RefreshPlaybackLicenseStateAsync(_lifetimeCts.Token);
-
-            await PrepareTrialForPlaybackAsync(_lifetimeCts.Token);
-            PrepareSessionAnalytics(url);
-
-            _lastOpenedUrl = url;
-            _liveRefreshAttempts = 0;
-            // Any previous live-refresh loop is cancelled and replaced with a fresh token, and the
-            // attempt counter is reset for the new room.
-            _liveRefreshCts?.Cancel();
-            _liveRefreshCts = new CancellationTokenSource();
-            var playbackTitle = await _titleResolver.ResolveAsync(url, shareTitle, _lifetimeCts.Token);
-            _currentPlaybackTitle = playbackTitle;
-            _currentPlaybackIncludeVideo = includeVideo;
-
-            // Failing to save the last address is logged but never aborts playback.
-            try
-            {
-                _sessionState.SetLightweightMode(true);
-                _settings = _settings with { LastAddress = url };
-                _settingsStore.Save(_settings);
-            }
-            catch (PlaybackException exception)
-            {
-                _logger.Error("保存上次播放地址失败。", exception);
-            }
-            catch (IOException exception)
-            {
-                _logger.Error("保存上次播放地址失败。", exception);
-            }
-            catch (UnauthorizedAccessException exception)
-            {
-                _logger.Error("保存上次播放地址失败。", exception);
-            }
-
-            // History is recorded only after the foreground start returns without throwing.
-            // SavePlaybackHistory already reloads the history on success; the extra load also runs
-            // when saving failed and was only logged.
-            await StartLiveForegroundAsync(url, saveCommonAddress, playbackTitle, includeVideo);
-            SavePlaybackHistory(url, playbackTitle);
-            LoadPlaybackHistory();
-        }
-        catch (OperationCanceledException)
-        {
-            SetStatus("已取消播放准备。");
-        }
-        catch (HttpRequestException exception)
-        {
-            _logger.Error("直播播放准备失败。", exception);
-            SetErrorStatus("开始播放出现问题，请稍后重试。");
-        }
-        catch (PlaybackException exception)
-        {
-            _logger.Error("直播播放准备失败。", exception);
-            SetErrorStatus("开始播放出现问题，请稍后重试。");
-        }
-        catch (IOException exception)
-        {
-            _logger.Error("直播播放准备失败。", exception);
-            SetErrorStatus("开始播放出现问题，请稍后重试。");
-        }
-        catch (InvalidOperationException exception)
-        {
-            _logger.Error("直播播放准备失败。", exception);
-            SetErrorStatus("开始播放出现问题，请稍后重试。");
-        }
-        finally
-        {
-            // Always releases the open gate, whether the open succeeded, failed or was cancelled.
-            _ = Interlocked.Exchange(ref _openRequestPending, 0);
-        }
     }
 
     private async Task RefreshPlaybackLicenseStateAsync(CancellationToken cancellationToken)
@@ -456,6 +369,20 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
             {
                 SetErrorStatus("读取剪贴板失败，请重试。");
             }
+        }
+    }
+
+    /// <summary>
+    /// Pastes like the form above; with openImmediately a newly pasted room is then opened through
+    /// StartOpen, so sign-in and the licence check apply as for the open button.
+    /// </summary>
+    private async Task PasteClipboardUrlAsync(bool openImmediately)
+    {
+        var previous = UrlTextBox.Text;
+        await PasteClipboardUrlAsync(showUnavailableMessage: true, suggestOnly: false);
+        if (openImmediately && UrlTextBox.Text != previous)
+        {
+            StartOpen();
         }
     }
 
@@ -724,7 +651,7 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
     {
         try
         {
-            var folderPath = _liveScreenshotStore.FolderPath;
+            var folderPath = _liveScreenshotStore.StorageDirectory;
             // CreateDirectory does nothing if the folder exists. It makes sure the shell has a
             // folder to open on first use.
             Directory.CreateDirectory(folderPath);
