@@ -36,6 +36,19 @@ public sealed record PaymentOrderSummary(
     DateTime? PaidAt);
 
 /// <summary>
+/// The unit of a plan's DurationValue. It travels as a number (0 minutes to 4 years), so members keep
+/// their order.
+/// </summary>
+public enum PaymentDurationUnit
+{
+    Minutes,
+    Hours,
+    Days,
+    Months,
+    Years
+}
+
+/// <summary>
 /// Page counts are carried as given, not computed from TotalCount.
 /// </summary>
 public sealed record PaymentOrderListResult(

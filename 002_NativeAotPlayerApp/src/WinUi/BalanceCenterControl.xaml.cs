@@ -110,7 +110,7 @@ public sealed partial class BalanceCenterControl : UserControl
             if (_lifetimeToken.IsCancellationRequested) return;
             SetBusy(true, showLoading, append);
 
-            ClientBalance balance = await _licenseClient.GetClientBalanceAsync(_lifetimeToken);
+            ClientBalance balance = await _licenseClient.GetBalanceAsync(_lifetimeToken);
             BalanceTransactionListResult transactions = await _licenseClient.GetBalanceTransactionsAsync(
                 page,
                 PageSize,
@@ -299,7 +299,7 @@ public sealed partial class BalanceCenterControl : UserControl
         (string backgroundKey, string foregroundKey, byte fallbackChannel) = type switch
         {
             BalanceTransactionType.Recharge => ("BelvoDexSuccessSubtleBrush", "BelvoDexSuccessBrush", (byte)16),
-            BalanceTransactionType.Consume => ("BelvoDexAccentSubtleBrush", "BelvoDexAccentBrush", (byte)96),
+            BalanceTransactionType.Purchase => ("BelvoDexAccentSubtleBrush", "BelvoDexAccentBrush", (byte)96),
             BalanceTransactionType.Refund => ("BelvoDexWarningSubtleBrush", "BelvoDexWarningBrush", (byte)198),
             _ => ("BelvoDexSurfaceSubtleBrush", "BelvoDexTextSecondaryBrush", (byte)104)
         };
@@ -326,9 +326,9 @@ public sealed partial class BalanceCenterControl : UserControl
     private static string GetTypeLabel(BalanceTransactionType type) => type switch
     {
         BalanceTransactionType.Recharge => "充值",
-        BalanceTransactionType.Consume => "消费",
+        BalanceTransactionType.Purchase => "消费",
         BalanceTransactionType.Refund => "退款",
-        BalanceTransactionType.Adjust => "调整",
+        BalanceTransactionType.Adjustment => "调整",
         _ => "其他"
     };
 

@@ -462,7 +462,7 @@ public sealed partial class BalanceRechargeControl : UserControl
 
         try
         {
-            var status = await _licenseClient.GetBalanceRechargeOrderAsync(_activeOrder.OrderId, cancellationToken);
+            var status = await _licenseClient.GetBalanceRechargeAsync(_activeOrder.OrderId, cancellationToken);
             // Paid and closed results each end polling inside their handlers. The early returns
             // skip the countdown update for an order that no longer exists.
             if (status.Status == PaymentOrderStatus.Paid)
@@ -471,7 +471,7 @@ public sealed partial class BalanceRechargeControl : UserControl
                 return;
             }
 
-            if (status.Status is PaymentOrderStatus.Expired or PaymentOrderStatus.Closed or PaymentOrderStatus.Cancelled)
+            if (status.Status is PaymentOrderStatus.Expired or PaymentOrderStatus.Cancelled)
             {
                 HandleRechargeClosed(status);
                 return;

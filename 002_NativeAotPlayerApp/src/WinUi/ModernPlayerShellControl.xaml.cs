@@ -160,6 +160,13 @@ public sealed partial class ModernPlayerShellControl : UserControl
             typeof(ModernPlayerShellControl),
             new PropertyMetadata(null, OnContentSlotChanged));
 
+    public static readonly DependencyProperty IsAccountMenuVisibleProperty =
+        DependencyProperty.Register(
+            nameof(IsAccountMenuVisible),
+            typeof(bool),
+            typeof(ModernPlayerShellControl),
+            new PropertyMetadata(false, OnAccountMenuVisibleChanged));
+
     private bool _updatingPresentation;
     private bool _suppressNavigationEvent;
     private bool _playbackStatusPanelOpen;
@@ -361,6 +368,7 @@ public sealed partial class ModernPlayerShellControl : UserControl
     public event EventHandler NextCommonAddressRequested;
     public event EventHandler<PlayerShellVolumeChangedEventArgs> VolumeChanged;
     public event EventHandler<PlayerShellNavigationEventArgs> NavigationRequested;
+    public event EventHandler AccountSwitchRequested;
 
     public PlayerShellPage SelectedPage
     {
@@ -502,6 +510,16 @@ public sealed partial class ModernPlayerShellControl : UserControl
         set => SetValue(HelpContentProperty, value);
     }
 
+    /// <summary>
+    /// Shows the account menu at the authorization card. Closing the menu sets this back to false,
+    /// so a toggle bound TwoWay follows the menu.
+    /// </summary>
+    public bool IsAccountMenuVisible
+    {
+        get => (bool)GetValue(IsAccountMenuVisibleProperty);
+        set => SetValue(IsAccountMenuVisibleProperty, value);
+    }
+
     public void NavigateTo(PlayerShellPage page)
     {
         SelectedPage = page;
@@ -555,6 +573,33 @@ public sealed partial class ModernPlayerShellControl : UserControl
         {
             control.UpdatePlaybackPresentation();
         }
+    }
+
+    private static void OnAccountMenuVisibleChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
+    {
+        if (sender is not ModernPlayerShellControl control)
+        {
+            return;
+        }
+
+        if ((bool)args.NewValue)
+        {
+            control.AccountMenu.ShowAt(control.AuthorizationStatusCard);
+        }
+        else
+        {
+            control.AccountMenu.Hide();
+        }
+    }
+
+    private void AccountMenu_Closed(object sender, object args)
+    {
+        IsAccountMenuVisible = false;
+    }
+
+    private void AccountSwitchMenuItem_Click(object sender, RoutedEventArgs args)
+    {
+        AccountSwitchRequested?.Invoke(this, EventArgs.Empty);
     }
 
     private static void OnContentSlotChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)

@@ -225,11 +225,10 @@ public sealed partial class MyOrdersControl : UserControl
         {
             SetBusy(true, showLoading, append);
             // The filter is sent as the enum member name; null requests orders of every status.
-            string? statusFilter = _filter?.ToString();
-            var result = await _licenseClient.GetMyPaymentOrdersAsync(
-                PageSize,
-                statusFilter,
+            var result = await _licenseClient.GetPaymentOrdersAsync(
                 page,
+                PageSize,
+                _filter,
                 _lifetimeToken).ConfigureAwait(true);
             var items = result.Items;
 
@@ -633,11 +632,11 @@ public sealed partial class MyOrdersControl : UserControl
         try
         {
             refreshButton.IsEnabled = false;
-            var order = await _licenseClient.GetMyPaymentOrderAsync(orderId, _lifetimeToken);
+            var order = await _licenseClient.GetPaymentOrderAsync(orderId, _lifetimeToken);
             int index = _orders.FindIndex(candidate => candidate.OrderId == orderId);
             if (index >= 0)
             {
-                _orders[index] = order;
+                _orders[index] = _orders[index] with { Status = order.Status, ExpiresAt = order.ExpiresAt, PaidAt = order.PaidAt };
             }
 
             // The list is re-rendered before the license refresh is awaited, so the new status
@@ -782,7 +781,7 @@ public sealed partial class MyOrdersControl : UserControl
 
         // A missing duration value is shown as "灵活"; an unknown unit is shown as "有效期".
         string amount = order.DurationValue?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "灵活";
-        string unit = order.DurationUnit switch
+        string unit = (PaymentDurationUnit?)order.DurationUnit switch
         {
             PaymentDurationUnit.Minutes => "分钟",
             PaymentDurationUnit.Hours => "小时",

@@ -240,7 +240,7 @@ public sealed partial class PromotionCenterControl : UserControl
             // The optional requests and the points request start here, before the referral
             // overview is awaited, so they run alongside the sequential required calls.
             var referralLinkTask = TryGetOptionalAsync(() => _licenseClient!.GetReferralLinkAsync(_lifetimeToken), "读取推荐链接");
-            var pointsTask = _licenseClient!.GetMarketingPointsAsync(_lifetimeToken);
+            var pointsTask = _licenseClient!.GetMarketingPointsOverviewAsync(_lifetimeToken);
             var tasksTask = TryGetOptionalAsync(() => _licenseClient.GetPromotionTasksOverviewAsync(_lifetimeToken), "读取推广任务");
             var materialsTask = TryGetOptionalAsync(() => _licenseClient.GetPromotionMaterialsAsync(_lifetimeToken), "读取推广素材");
             var messagesTask = TryGetOptionalAsync(() => _licenseClient.GetPromotionMessagesAsync(_lifetimeToken), "读取推广消息");
@@ -255,8 +255,8 @@ public sealed partial class PromotionCenterControl : UserControl
             // Commission overview, tier and withdrawals are awaited one after another. A failure
             // in any of them leaves the invitation fields already filled by ApplyPoints.
             var finance = await _licenseClient.GetCommissionOverviewAsync(_lifetimeToken);
-            var tier = await _licenseClient.GetCommissionTierAsync(_lifetimeToken);
-            var withdrawals = await _licenseClient.GetWithdrawalRequestsAsync(_lifetimeToken);
+            var tier = await _licenseClient.GetCommissionTierProgressAsync(_lifetimeToken);
+            var withdrawals = await _licenseClient.GetWithdrawalsAsync(_lifetimeToken);
             _tasks = await tasksTask;
             ApplyTasks(_tasks);
             _materials = await materialsTask;
@@ -268,10 +268,10 @@ public sealed partial class PromotionCenterControl : UserControl
             _finance = finance;
             ApplyFinance(finance);
             ApplyTierProgress(tier);
-            ApplyUserSegment(finance.UserSegment);
+            ApplyUserSegment(referral.Segment);
             ApplyWithdrawals(withdrawals);
-            SetCommissionVisibility(finance.CommissionEnabled);
-            if (!finance.CommissionEnabled)
+            SetCommissionVisibility(referral.CommissionEnabled);
+            if (!referral.CommissionEnabled)
             {
                 ShowModule(invitation: true);
             }
@@ -530,26 +530,26 @@ public sealed partial class PromotionCenterControl : UserControl
         RealNameStatusText.Text = status switch
         {
             RealNameVerificationStatus.Pending => "审核中",
-            RealNameVerificationStatus.Verified => "已通过",
+            RealNameVerificationStatus.Approved => "已通过",
             RealNameVerificationStatus.Rejected => "未通过，可重新提交",
             _ => "尚未提交",
         };
         RealNameDetailText.Text = status switch
         {
             RealNameVerificationStatus.Pending => "认证资料已安全提交，请等待管理员审核。",
-            RealNameVerificationStatus.Verified => "认证已通过，可以提交佣金提现申请。",
+            RealNameVerificationStatus.Approved => "认证已通过，可以提交佣金提现申请。",
             RealNameVerificationStatus.Rejected => "认证未通过，请核对姓名和证件号码后重新提交。",
             _ => "申请提现时再完成实名认证即可。",
         };
         RealNameGuideText.Text = status switch
         {
             RealNameVerificationStatus.Pending => "审核期间不能提交新的提现申请；审核结果更新后请刷新页面。",
-            RealNameVerificationStatus.Verified => "请使用与实名信息一致的收款账户，账号只会以脱敏形式出现在记录中。",
+            RealNameVerificationStatus.Approved => "请使用与实名信息一致的收款账户，账号只会以脱敏形式出现在记录中。",
             RealNameVerificationStatus.Rejected => "可以重新提交；请按证件信息填写，并避免重复提交相同资料。",
             _ => "现在不需要先实名。只有在你准备申请提现且达到门槛时，才需要完成认证。",
         };
         SubmitRealNameButton.Content = status == RealNameVerificationStatus.Rejected ? "重新提交" : "提交认证";
-        SubmitRealNameButton.Visibility = status is RealNameVerificationStatus.Pending or RealNameVerificationStatus.Verified
+        SubmitRealNameButton.Visibility = status is RealNameVerificationStatus.Pending or RealNameVerificationStatus.Approved
             ? Visibility.Collapsed
             : Visibility.Visible;
     }
@@ -1032,7 +1032,7 @@ public sealed partial class PromotionCenterControl : UserControl
         // no loaded data, produces guidance text.
         var realNameGuidance = _finance?.RealNameStatus switch
         {
-            RealNameVerificationStatus.Verified => null,
+            RealNameVerificationStatus.Approved => null,
             RealNameVerificationStatus.Pending => "实名认证正在审核中。审核结果更新后请刷新页面，再提交提现申请。",
             RealNameVerificationStatus.Rejected => "实名认证未通过。请先重新提交认证，审核通过后再申请提现。",
             _ => "申请提现前需要完成实名认证。现在开始认证，认证资料会按平台安全规则处理。",
@@ -1356,11 +1356,11 @@ public sealed partial class PromotionCenterControl : UserControl
         WithdrawalRequestStatus.Approved => "审核通过，待打款",
         WithdrawalRequestStatus.Rejected => "已拒绝",
         WithdrawalRequestStatus.Paid => "已到账",
-        WithdrawalRequestStatus.AwaitingRealName => "待实名认证",
-        WithdrawalRequestStatus.RiskReview => "风控审核中",
-        WithdrawalRequestStatus.Paying => "打款中",
+        WithdrawalRequestStatus.PendingRealName => "待实名认证",
+        WithdrawalRequestStatus.RiskBlocked => "风控审核中",
+        WithdrawalRequestStatus.Processing => "打款中",
         WithdrawalRequestStatus.Completed => "已完成",
-        WithdrawalRequestStatus.Cancelled => "已撤销",
+        WithdrawalRequestStatus.Revoked => "已撤销",
         _ => "状态未知",
     };
 
@@ -1370,11 +1370,11 @@ public sealed partial class PromotionCenterControl : UserControl
         WithdrawalRequestStatus.Approved => "审核已通过，等待支付渠道处理；到账时间以渠道状态为准。",
         WithdrawalRequestStatus.Rejected => "申请被拒绝，请查看审核说明并核对实名及收款信息后再处理。",
         WithdrawalRequestStatus.Paid => "支付已完成；如实际到账异常，请保留记录并联系支持。",
-        WithdrawalRequestStatus.AwaitingRealName => "请先完成实名认证，审核通过后才能继续提现。",
-        WithdrawalRequestStatus.RiskReview => "申请命中风控规则，正在人工复核；请查看风险原因或申诉入口。",
-        WithdrawalRequestStatus.Paying => "提现已进入打款流程，请等待支付渠道返回结果。",
+        WithdrawalRequestStatus.PendingRealName => "请先完成实名认证，审核通过后才能继续提现。",
+        WithdrawalRequestStatus.RiskBlocked => "申请命中风控规则，正在人工复核；请查看风险原因或申诉入口。",
+        WithdrawalRequestStatus.Processing => "提现已进入打款流程，请等待支付渠道返回结果。",
         WithdrawalRequestStatus.Completed => "提现已完成；如实际到账异常，请保留记录并联系支持。",
-        WithdrawalRequestStatus.Cancelled => "提现已撤销，金额会按平台账务结果处理。",
+        WithdrawalRequestStatus.Revoked => "提现已撤销，金额会按平台账务结果处理。",
         _ => "请刷新查看最新处理结果。",
     };
 
@@ -1382,7 +1382,7 @@ public sealed partial class PromotionCenterControl : UserControl
     {
         PromotionUserSegment.Newcomer => "新手阶段",
         PromotionUserSegment.Active => "活跃阶段",
-        PromotionUserSegment.Experienced => "成熟阶段",
+        PromotionUserSegment.Mature => "成熟阶段",
         _ => "推广阶段",
     };
 
@@ -1398,7 +1398,7 @@ public sealed partial class PromotionCenterControl : UserControl
 
     private static string GetPromotionMaterialTypeLabel(PromotionMaterialType type) => type switch
     {
-        PromotionMaterialType.Copy => "文案",
+        PromotionMaterialType.Text => "文案",
         PromotionMaterialType.Image => "图片",
         PromotionMaterialType.Poster => "海报",
         PromotionMaterialType.Video => "视频",
@@ -1407,11 +1407,11 @@ public sealed partial class PromotionCenterControl : UserControl
 
     private static string GetPartnershipStatusLabel(PartnershipApplicationStatus status) => status switch
     {
-        PartnershipApplicationStatus.Pending => "审核中",
+        PartnershipApplicationStatus.PendingReview => "审核中",
         PartnershipApplicationStatus.Candidate => "候选合作伙伴",
-        PartnershipApplicationStatus.Partner => "合作中",
+        PartnershipApplicationStatus.Active => "合作中",
         PartnershipApplicationStatus.Rejected => "已拒绝",
-        PartnershipApplicationStatus.Cancelled => "已撤回",
+        PartnershipApplicationStatus.Withdrawn => "已撤回",
         _ => "状态未知",
     };
 
@@ -1433,7 +1433,7 @@ public sealed partial class PromotionCenterControl : UserControl
 
     private static string GetCommissionLedgerStatusLabel(CommissionLedgerEntryStatus status) => status switch
     {
-        CommissionLedgerEntryStatus.Pending => "待结算",
+        CommissionLedgerEntryStatus.PendingSettlement => "待结算",
         CommissionLedgerEntryStatus.Settled => "已结算",
         CommissionLedgerEntryStatus.Reversed => "已冲正",
         CommissionLedgerEntryStatus.Withdrawn => "已提现",
