@@ -406,22 +406,19 @@ internal sealed class XamlPage
         return null;
     }
 
-    private static ISymbol? FindMember(ITypeSymbol type, string name)
+    private static IEnumerable<ITypeSymbol> SelfAndBases(ITypeSymbol? type)
     {
         for (var current = type; current is not null; current = current.BaseType)
         {
-            var member = current.GetMembers(name).FirstOrDefault(static member =>
-                !member.IsStatic && member is IPropertySymbol or IEventSymbol or IFieldSymbol);
-            if (member is not null)
-            {
-                return member;
-            }
+            yield return current;
         }
-
-        return null;
     }
 
-    private static ITypeSymbol? MemberType(ITypeSymbol? type, string name) => FindMember(type!, name) switch
+    private static ISymbol? FindMember(ITypeSymbol? type, string name) => SelfAndBases(type)
+        .SelectMany(current => current.GetMembers(name))
+        .FirstOrDefault(static member => !member.IsStatic && member is IPropertySymbol or IEventSymbol or IFieldSymbol);
+
+    private static ITypeSymbol? MemberType(ITypeSymbol? type, string name) => FindMember(type, name) switch
     {
         IPropertySymbol property => property.Type,
         IFieldSymbol field => field.Type,
@@ -429,58 +426,21 @@ internal sealed class XamlPage
     };
 
     /// <summary>An attached property: the owner has a static Get{name} accessor.</summary>
-    private static bool IsAttachable(ITypeSymbol owner, string name)
-    {
-        for (var current = owner; current is not null; current = current.BaseType)
-        {
-            if (current.GetMembers("Get" + name).Any(static member => member.IsStatic && member is IMethodSymbol))
-            {
-                return true;
-            }
-        }
+    private static bool IsAttachable(ITypeSymbol owner, string name) => SelfAndBases(owner)
+        .Any(current => current.GetMembers("Get" + name).Any(static member => member.IsStatic && member is IMethodSymbol));
 
-        return false;
-    }
-
-    private static bool HasMethod(ITypeSymbol type, string name)
-    {
-        for (var current = type; current is not null; current = current.BaseType)
-        {
-            if (current.GetMembers(name).Any(static member => member is IMethodSymbol { IsStatic: false }))
-            {
-                return true;
-            }
-        }
-
-        return false;
-    }
+    private static bool HasMethod(ITypeSymbol type, string name) => SelfAndBases(type)
+        .Any(current => current.GetMembers(name).Any(static member => member is IMethodSymbol { IsStatic: false }));
 
     /// <summary>The static {name}Property of the type or a base, written as Owner.{name}Property.</summary>
-    private static string? DependencyProperty(ITypeSymbol type, string name)
-    {
-        for (var current = type; current is not null; current = current.BaseType)
-        {
-            if (current.GetMembers(name + "Property").Any(static member => member.IsStatic))
-            {
-                return current.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) + "." + name + "Property";
-            }
-        }
+    private static string? DependencyProperty(ITypeSymbol type, string name) =>
+        SelfAndBases(type).FirstOrDefault(current => current.GetMembers(name + "Property").Any(static member => member.IsStatic))
+            is { } owner
+            ? owner.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) + "." + name + "Property"
+            : null;
 
-        return null;
-    }
-
-    private static bool DerivesFrom(ITypeSymbol? type, string metadataName)
-    {
-        for (var current = type; current is not null; current = current.BaseType)
-        {
-            if (current.ToDisplayString() == metadataName)
-            {
-                return true;
-            }
-        }
-
-        return false;
-    }
+    private static bool DerivesFrom(ITypeSymbol? type, string metadataName) =>
+        SelfAndBases(type).Any(current => current.ToDisplayString() == metadataName);
 
     private void Report(DiagnosticDescriptor descriptor, IXmlLineInfo where, int length, params object[] arguments) =>
         _report(Diagnostic.Create(descriptor, At(where.LineNumber, where.LinePosition, length), arguments));
