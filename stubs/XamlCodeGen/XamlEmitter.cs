@@ -27,7 +27,9 @@ internal static class XamlEmitter
         }
 
         var rootType = FullName(page.RootType);
-        var interfaces = page.IsApplication ? $", {Markup}.IXamlMetadataProvider" : $", {Connector}";
+        // The Application connects only when its XAML names elements or handlers.
+        var connects = !page.IsApplication || page.Connections.Count > 0;
+        var interfaces = (page.IsApplication ? $", {Markup}.IXamlMetadataProvider" : "") + (connects ? $", {Connector}" : "");
         code.AppendLine($"    [global::System.CodeDom.Compiler.GeneratedCode(\"XamlCodeGen\", \"1.0.0.0\")]");
         code.AppendLine($"    partial class {page.ClassName} : {rootType}{interfaces}");
         code.AppendLine("    {");
@@ -43,7 +45,8 @@ internal static class XamlEmitter
         {
             EmitMetadataProvider(code, page, ownTypes);
         }
-        else
+
+        if (connects)
         {
             EmitConnect(code, page);
             EmitBindings(code, page);
