@@ -140,6 +140,12 @@ internal partial class MainWindow
 
             lock (_announcementSync)
             {
+                // An older load that finishes late must not replace a newer result.
+                if (generation != Volatile.Read(ref _announcementGeneration))
+                {
+                    return;
+                }
+
                 _pendingAnnouncement = announcement;
                 _pendingAnnouncementError = error;
             }
