@@ -22,8 +22,9 @@ public sealed class LiveDiscoveryCoordinator
 
     /// <summary>
     /// Builds the default set, sharing one extractor across all discoverers; a null extractor gets
-    /// a fresh default one.
+    /// a fresh default one. Its priority makes a bare null argument pick this constructor.
     /// </summary>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public LiveDiscoveryCoordinator(CandidateExtractor? extractor = null)
     {
         CandidateExtractor candidateExtractor = extractor ?? new CandidateExtractor();
