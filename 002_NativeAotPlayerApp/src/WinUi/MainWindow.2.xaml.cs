@@ -94,7 +94,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
         _analyticsStore = analyticsStore;
         _experimentAssignment = NativeAotPlayer.Core.ProductExperimentAssignment.FromInstallationId(_licenseClient.InstallationId);
         _settingsStore = settingsStore;
-        // The stored UI mode is replaced with Auto for this window whatever the saved value was.
+        // The stored UI mode is replaced with New for this window whatever the saved value was.
         // The other settings are kept.
         _settings = settings with { UiMode = UiModePreference.New };
         _dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
