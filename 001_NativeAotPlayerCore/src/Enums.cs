@@ -131,5 +131,8 @@ public enum PlaybackErrorCode
     InvalidRegistrationCode,
     InvalidPasswordResetCode,
     RegistrationCodeCooldown,
-    PasswordResetCodeCooldown
+    PasswordResetCodeCooldown,
+    AudioOutputNotInitialized,
+    AudioOutputFailed,
+    AudioBufferUnderrun
 }

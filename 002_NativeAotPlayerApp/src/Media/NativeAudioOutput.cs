@@ -104,16 +104,111 @@ internal sealed partial class NativeAudioOutput : IDisposable
 
         return new AudioPlaybackSnapshot(
             IsAvailable: true,
-            IsAudioRendering: FirstNonSilentCallbackTimestamp > 0,
+            HasOutput: FirstNonSilentCallbackTimestamp > 0,
             QueueMilliseconds: (int)Math.Clamp(
                 BytesToMilliseconds(queue.Count),
                 0,
                 int.MaxValue),
-            LeftLevelPercentage: Volatile.Read(ref _leftLevel),
-            RightLevelPercentage: Volatile.Read(ref _rightLevel),
-            QueueCount: queue.Count,
-            QueueCapacity: queue.Capacity,
+            LeftLevel: Volatile.Read(ref _leftLevel),
+            RightLevel: Volatile.Read(ref _rightLevel),
+            QueueBytes: queue.Count,
+            QueueCapacityBytes: queue.Capacity,
             QueueDroppedBytes: queue.DroppedBytes);
+    }
+
+    /// <summary>
+    /// 打开 SDL 音频设备（暂停状态）：channels 是写入的 PCM 声道数，设备的采样率、格式与声道数以 SDL
+    /// 实际提供的为准。
+    /// </summary>
+    public unsafe void Open(int sampleRate, int channels)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        var deviceOpened = false;
+        try
+        {
+            if (!_audioSubsystemInitialized)
+            {
+                CheckSdlResult(SdlNative.SDL_InitSubSystem(SdlInitAudio), "初始化 SDL 音频子系统失败");
+                _audioSubsystemInitialized = true;
+            }
+
+            if (!_selfHandle.IsAllocated)
+            {
+                _selfHandle = GCHandle.Alloc(this);
+            }
+
+            // Float32 is asked for; SDL may hand back another rate, format or channel count, and
+            // the obtained spec is what the callback renders.
+            var desired = new SdlAudioSpec
+            {
+                Frequency = sampleRate,
+                Format = AudioF32Sys,
+                Channels = (byte)channels,
+                Samples = SamplesPerQueueFrame,
+                Callback = (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, int, void>)&AudioCallback,
+                UserData = GCHandle.ToIntPtr(_selfHandle),
+            };
+            CheckSdlResult(SdlNative.SDL_OpenAudio(ref desired, out var obtained), "打开 SDL 音频设备失败");
+            deviceOpened = true;
+            // The callback renders float or 16-bit samples only, and copies the left channel only
+            // into a mono or stereo device when the device's channel count differs from the PCM's.
+            if (obtained.Format is not (AudioF32Sys or AudioS16Sys) ||
+                (obtained.Channels != channels && obtained.Channels is not (1 or 2)))
+            {
+                throw new PlaybackException(
+                    $"SDL 音频设备格式不受支持：format=0x{obtained.Format:X4}, channels={obtained.Channels}。",
+                    PlaybackErrorCode.AudioOutputFailed);
+            }
+
+            SampleRate = obtained.Frequency;
+            Channels = obtained.Channels;
+            PcmChannels = channels;
+            UsesFloat32 = obtained.Format == AudioF32Sys;
+            ObtainedSamples = obtained.Samples;
+            ObtainedBufferBytes = obtained.Size;
+            _queue = new AudioRingBuffer(
+                AudioQueueWatermark.CalculateCapacityBytes(
+                    PcmChannels,
+                    BytesPerSample,
+                    _experimentOptions.QueueCapacityFrameCount),
+                SampleFrameBytes);
+            ApplyExperimentOptions(_experimentOptions);
+            if (_experimentOptions.EmitPeriodicDiagnostics)
+            {
+                _diagnosticsTimer = new Timer(
+                    _ => LogPeriodicDiagnostics(),
+                    null,
+                    TimeSpan.FromSeconds(5),
+                    TimeSpan.FromSeconds(5));
+            }
+
+            _opened = true;
+        }
+        catch
+        {
+            if (deviceOpened)
+            {
+                SdlNative.SDL_CloseAudio();
+            }
+
+            CleanupNative();
+            throw;
+        }
+
+        _logger.Info(
+            "SDL 音频设备已打开：" +
+            $"driver={GetCurrentAudioDriver()}, " +
+            $"outputDevices={SdlNative.SDL_GetNumAudioDevices(0)}, " +
+            $"status={SdlNative.SDL_GetAudioStatus()}, " +
+            $"sampleRate={SampleRate}, " +
+            $"float32={UsesFloat32}, " +
+            $"pcmChannels={PcmChannels}, " +
+            $"deviceChannels={Channels}, " +
+            $"audioExperiment={_experimentOptions.Name}, " +
+            $"queueTargetMs={GetQueueTargetMilliseconds()}, " +
+            $"queueCapacityMs={GetQueueCapacityMilliseconds()}, " +
+            $"obtainedSamples={ObtainedSamples}, " +
+            $"obtainedBytes={ObtainedBufferBytes}。");
     }
 
     public void Start()
@@ -288,24 +383,7 @@ internal sealed partial class NativeAudioOutput : IDisposable
                     experimentOptions.QueueCapacityFrameCount));
             }
 
-            _experimentOptions = experimentOptions;
-            _clockPacer = experimentOptions.IsProducerBackpressureEnabled
-                ? new AudioClockPacer(
-                SampleFrameBytes,
-                SamplesPerQueueFrame,
-                experimentOptions.ProducerCapacityFrameCount,
-                experimentOptions.QueueMaximumFrameCount)
-                : null;
-            _tempoController = experimentOptions.IsTempoCompressionEnabled
-                ? new AudioTempoController(
-                    SampleFrameBytes,
-                    PcmChannels,
-                    BytesPerSample,
-                    SamplesPerQueueFrame,
-                    experimentOptions.QueueTargetFrameCount,
-                    experimentOptions.QueueMaximumFrameCount,
-                    Math.Max(ObtainedSamples, SamplesPerQueueFrame))
-                : null;
+            ApplyExperimentOptions(experimentOptions);
         }
         finally
         {
@@ -315,6 +393,31 @@ internal sealed partial class NativeAudioOutput : IDisposable
         _logger.Info(
             "SDL 音频模式已切换：" +
             $"audioExperiment={experimentOptions.Name}。");
+    }
+
+    /// <summary>
+    /// Creates the pacer and tempo controller the options ask for, sized to the open PCM format.
+    /// </summary>
+    private void ApplyExperimentOptions(AudioExperimentOptions experimentOptions)
+    {
+        _experimentOptions = experimentOptions;
+        _clockPacer = experimentOptions.IsProducerBackpressureEnabled
+            ? new AudioClockPacer(
+            SampleFrameBytes,
+            SamplesPerQueueFrame,
+            experimentOptions.ProducerCapacityFrameCount,
+            experimentOptions.QueueMaximumFrameCount)
+            : null;
+        _tempoController = experimentOptions.IsTempoCompressionEnabled
+            ? new AudioTempoController(
+                SampleFrameBytes,
+                PcmChannels,
+                BytesPerSample,
+                SamplesPerQueueFrame,
+                experimentOptions.QueueTargetFrameCount,
+                experimentOptions.QueueMaximumFrameCount,
+                Math.Max(ObtainedSamples, SamplesPerQueueFrame))
+            : null;
     }
 
     public void Write(ReadOnlySpan<byte> samples, CancellationToken cancellationToken = default)
@@ -476,7 +579,7 @@ internal sealed partial class NativeAudioOutput : IDisposable
                     bytesRead / SampleFrameBytes,
                     PcmChannels,
                     BytesPerSample,
-                    outputClockPhase: false);
+                    sourceIsPlanar: false);
             }
         }
 
