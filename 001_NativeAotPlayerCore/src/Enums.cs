@@ -132,5 +132,8 @@ public enum PlaybackErrorCode
     InvalidRegistrationCode,
     InvalidPasswordResetCode,
     RegistrationCodeCooldown,
-    PasswordResetCodeCooldown
+    PasswordResetCodeCooldown,
+    AudioOutputNotInitialized,
+    AudioOutputFailed,
+    AudioBufferUnderrun
 }
