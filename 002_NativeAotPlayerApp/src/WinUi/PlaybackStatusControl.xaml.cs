@@ -20,19 +20,17 @@ namespace NativeAotPlayer.App.WinUi;
 /// </summary>
 public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposable
 {
+    /// <summary>VideoFrameQueue holds at most 3 s of frames, so no due frame is further ahead.</summary>
+    private const double MaximumLeadSeconds = 3;
     private static readonly CancellationToken s_noWait = new(canceled: true);
 
     private PlaybackCoordinator? _coordinator;
     private DispatcherQueue? _dispatcherQueue;
     private AppLogger? _logger;
-    private NativeMediaPlayer? _audioPlayer;
-    private NativeMediaPlayer? _videoPlayer;
-    private VideoFrameQueue? _videoFrames;
+    private NativeMediaPlayer? _player;
     private DispatcherQueueTimer? _renderTimer;
     private VideoFrameQueue.QueuedFrame? _pendingFrame;
-    private FfmpegVideoFrame? _currentFrame;
     private WriteableBitmap? _bitmap;
-    private double? _clockOffsetSeconds;
     private bool _applyingViewModel;
 
     public PlaybackStatusControl()
@@ -70,37 +68,39 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
         ApplyViewModel();
     }
 
-    /// <summary>The coordinator's player: its audio clock paces the video frames.</summary>
-    internal void AttachMediaPlayer(NativeMediaPlayer player) => _audioPlayer = player;
+    /// <summary>
+    /// The coordinator's player: it opens and decodes the video, and its audio clock paces the
+    /// frames drawn here.
+    /// </summary>
+    internal void AttachMediaPlayer(NativeMediaPlayer player)
+    {
+        _player = player;
+        player.VideoFailed += OnPlayerVideoFailed;
+    }
 
     internal async Task<bool> TryOpenVideoCandidatesAsync(
         IReadOnlyList<string> candidates,
         LivePlatform platform,
         CancellationToken cancellationToken)
     {
+        var player = _player ?? throw new InvalidOperationException("视频播放器尚未连接。");
         await StopVideoAsync(cancellationToken);
         foreach (var candidate in candidates)
         {
-            // Candidates are tried in order; a refused or unplayable address moves on to the next,
-            // and only cancellation ends the search early.
-            var player = new NativeMediaPlayer(_logger!, AudioExperimentOptions.Default, false, true);
+            // A refused or unplayable address moves on to the next candidate; only cancellation
+            // ends the search early.
             try
             {
-                await player.OpenAsync(candidate, platform, cancellationToken);
-                await player.PlayAsync(cancellationToken);
-                StartVideo(player);
-                return true;
+                await player.OpenVideoAsync(candidate, platform, cancellationToken);
             }
             catch (PlaybackException exception)
             {
-                _logger?.Error($"视频候选打开失败：{_logger.RedactUrl(candidate)}", exception);
-                await player.DisposeAsync();
+                _logger?.Error("视频候选地址打开失败，尝试下一个。", exception);
+                continue;
             }
-            catch
-            {
-                await player.DisposeAsync();
-                throw;
-            }
+
+            StartRendering();
+            return true;
         }
 
         return false;
@@ -108,46 +108,34 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
 
     internal bool TryGetCurrentVideoFrame([NotNullWhen(true)] out FfmpegVideoFrame? frame)
     {
-        frame = _currentFrame;
-        return frame is not null;
+        frame = null;
+        return _player?.TryGetCurrentVideoFrame(out frame) == true && frame is not null;
     }
 
     internal void PauseVideo()
     {
         _renderTimer?.Stop();
-        _ = _videoPlayer?.PauseAsync(CancellationToken.None);
+        _player?.PauseVideo();
     }
 
     internal void ResumeVideo()
     {
-        if (_videoPlayer is null)
-        {
-            return;
-        }
-
-        // The audio clock moved on while paused, so the next frame sets the offset again.
-        _clockOffsetSeconds = null;
-        _ = _videoPlayer.ResumeAsync(CancellationToken.None);
+        _player?.ResumeVideo();
         _renderTimer?.Start();
     }
 
-    internal void StopVideo() => _ = StopVideoAsync();
+    internal void StopVideo()
+    {
+        ClearVideo();
+        _player?.StopVideo();
+    }
 
     internal async Task StopVideoAsync(CancellationToken cancellationToken = default)
     {
-        var player = _videoPlayer;
-        _videoPlayer = null;
-        _renderTimer?.Stop();
-        _videoFrames?.Stop();
-        _videoFrames = null;
-        _pendingFrame = null;
-        _currentFrame = null;
-        VideoImage.Visibility = Visibility.Collapsed;
-        ScreenshotButton.IsEnabled = false;
-        if (player is not null)
+        ClearVideo();
+        if (_player is not null)
         {
-            await player.StopAsync(cancellationToken);
-            await player.DisposeAsync();
+            await _player.StopVideoAsync(cancellationToken);
         }
     }
 
@@ -180,6 +168,11 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
         }
 
         await StopVideoAsync();
+        if (_player is not null)
+        {
+            _player.VideoFailed -= OnPlayerVideoFailed;
+            _player = null;
+        }
     }
 
     private void OnStateChanged(PlaybackSnapshot snapshot)
@@ -189,20 +182,20 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
         _dispatcherQueue?.TryEnqueue(() => ViewModel?.Apply(snapshot));
     }
 
-    private void StartVideo(NativeMediaPlayer player)
+    private void OnPlayerVideoFailed(Exception exception)
     {
-        _videoPlayer = player;
-        _videoFrames = player.VideoFrames;
-        // The player reports the end of its stream from its read thread; a stream that ends while
-        // it is still the shown one is a failure, one stopped here is not.
-        player.PlaybackEnded += () => _dispatcherQueue?.TryEnqueue(() =>
-        {
-            if (_videoPlayer == player)
-            {
-                FailVideo(new PlaybackException("直播视频已中断。", PlaybackErrorCode.MediaDecodeFailed));
-            }
-        });
-        _clockOffsetSeconds = null;
+        // Raised on the player's video thread.
+        _dispatcherQueue?.TryEnqueue(() => FailVideo(exception));
+    }
+
+    private void FailVideo(Exception exception)
+    {
+        StopVideo();
+        VideoFailed?.Invoke(this, new PlaybackVideoFailedEventArgs(exception));
+    }
+
+    private void StartRendering()
+    {
         if (_renderTimer is null)
         {
             _renderTimer = _dispatcherQueue!.CreateTimer();
@@ -214,49 +207,45 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
         _renderTimer.Start();
     }
 
+    private void ClearVideo()
+    {
+        _renderTimer?.Stop();
+        _pendingFrame = null;
+        VideoImage.Visibility = Visibility.Collapsed;
+        ScreenshotButton.IsEnabled = false;
+    }
+
     private void OnRenderTick(DispatcherQueueTimer sender, object args)
     {
-        var frames = _videoFrames;
-        if (frames is null)
+        var player = _player;
+        if (player is null)
         {
             return;
         }
 
         try
         {
-            // Without a running audio clock the frames are shown as they arrive.
-            var clock = _audioPlayer?.AudioClockSeconds;
+            // Video timestamps share the audio clock's timeline; without sound yet (NaN) frames
+            // are shown as they arrive.
+            var clock = player.AudioClockSeconds;
             VideoFrameQueue.QueuedFrame? due = null;
             while (true)
             {
+                // A cancelled token makes the dequeue return at once instead of waiting on the UI
+                // thread.
                 if (_pendingFrame is null)
                 {
-                    // A cancelled token makes TryDequeue return at once instead of waiting on the
-                    // UI thread.
-                    if (!frames.TryDequeue(out var next, s_noWait)) break;
+                    if (!player.TryDequeueVideoFrame(out var next, s_noWait)) break;
                     _pendingFrame = next;
                 }
 
-                var pending = _pendingFrame.Value;
-                if (clock is { } audioSeconds)
-                {
-                    // Video and audio may come from different connections, so the first frame ties
-                    // the two timelines together; a gap beyond the queue's 3 s window ties them
-                    // again.
-                    _clockOffsetSeconds ??= audioSeconds - pending.PresentationTimeSeconds;
-                    var lead = pending.PresentationTimeSeconds + _clockOffsetSeconds.Value - audioSeconds;
-                    if (Math.Abs(lead) > 3)
-                    {
-                        _clockOffsetSeconds = audioSeconds - pending.PresentationTimeSeconds;
-                    }
-                    else if (lead > 0)
-                    {
-                        break;
-                    }
-                }
+                // A frame up to MaximumLeadSeconds ahead of the sound waits for it; one further
+                // ahead than the frame queue can hold cannot be on the same timeline and is shown.
+                var lead = _pendingFrame.Value.PresentationTimeSeconds - clock;
+                if (lead is > 0 and < MaximumLeadSeconds) break;
 
-                // Frames already late are passed over; only the newest due one is drawn.
-                due = pending;
+                // Late frames are passed over; only the newest due one is drawn.
+                due = _pendingFrame;
                 _pendingFrame = null;
             }
 
@@ -271,12 +260,6 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
         }
     }
 
-    private void FailVideo(Exception exception)
-    {
-        _ = StopVideoAsync();
-        VideoFailed?.Invoke(this, new PlaybackVideoFailedEventArgs(exception));
-    }
-
     private void DrawFrame(FfmpegVideoFrame frame)
     {
         if (_bitmap is null || _bitmap.PixelWidth != frame.Width || _bitmap.PixelHeight != frame.Height)
@@ -287,7 +270,6 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
 
         frame.BgraPixels.CopyTo(_bitmap.PixelBuffer);
         _bitmap.Invalidate();
-        _currentFrame = frame;
         VideoImage.Visibility = Visibility.Visible;
         ScreenshotButton.IsEnabled = true;
     }
