@@ -109,7 +109,7 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
     internal bool TryGetCurrentVideoFrame([NotNullWhen(true)] out FfmpegVideoFrame? frame)
     {
         frame = null;
-        return _player?.TryGetCurrentVideoFrame(out frame) == true && frame is not null;
+        return _player?.TryGetCurrentVideoFrame(out frame) == true;
     }
 
     internal void PauseVideo()
