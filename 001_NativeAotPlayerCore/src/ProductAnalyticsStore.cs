@@ -20,7 +20,7 @@ public sealed class ProductAnalyticsStore
     }
 
     /// <summary>
-    /// Oldest first. Malformed JSON throws JsonException from the deserializer.
+    /// Oldest first.
     /// </summary>
     public IReadOnlyList<ProductAnalyticsEvent> Load()
     {
@@ -76,11 +76,22 @@ public sealed class ProductAnalyticsStore
         left.Properties.Count == right.Properties.Count &&
         left.Properties.All(pair => right.Properties.TryGetValue(pair.Key, out var value) && value == pair.Value);
 
+    /// <summary>
+    /// A missing or damaged file reads as no events, so a bad file never stops tracking or the
+    /// upload at exit; the next write replaces it.
+    /// </summary>
     private ProductAnalyticsFile LoadFile()
     {
         if (!File.Exists(_path)) return new ProductAnalyticsFile([]);
-        return JsonSerializer.Deserialize(File.ReadAllText(_path), ProductAnalyticsJsonContext.Default.ProductAnalyticsFile)
-            ?? new ProductAnalyticsFile([]);
+        try
+        {
+            return JsonSerializer.Deserialize(File.ReadAllText(_path), ProductAnalyticsJsonContext.Default.ProductAnalyticsFile)
+                ?? new ProductAnalyticsFile([]);
+        }
+        catch (JsonException)
+        {
+            return new ProductAnalyticsFile([]);
+        }
     }
 
     private void SaveFile(ProductAnalyticsFile file) =>

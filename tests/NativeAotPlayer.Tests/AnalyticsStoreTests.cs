@@ -23,4 +23,27 @@ public class AnalyticsStoreTests
         store.Clear();
         Assert.Empty(store.Load());
     }
+
+    [Fact]
+    public void Damaged_file_reads_as_empty_and_tracking_goes_on()
+    {
+        using TempDirectory folder = new();
+        File.WriteAllText(folder.File("product-analytics.json"), "{ not json");
+        ProductAnalyticsStore store = new(folder.File("product-analytics.json"));
+
+        Assert.Empty(store.Load());
+        store.Track("app_opened", new Dictionary<string, string>());
+        Assert.Equal("app_opened", Assert.Single(store.Load()).Name);
+    }
+
+    [Fact]
+    public void Experiment_assignment_is_stable_per_installation_and_uses_both_arms()
+    {
+        string[] ids = Enumerable.Range(0, 40).Select(i => $"INSTALLATION-{i}").ToArray();
+        ProductExperimentAssignment[] assignments = ids.Select(ProductExperimentAssignment.FromInstallationId).ToArray();
+
+        Assert.Equal(assignments, ids.Select(ProductExperimentAssignment.FromInstallationId));
+        Assert.Equal(["benefit", "standard"], assignments.Select(a => a.TrialCopyVariant).Distinct().Order());
+        Assert.Equal([5, 10], assignments.Select(a => a.TrialWarningMinutes).Distinct().Order());
+    }
 }

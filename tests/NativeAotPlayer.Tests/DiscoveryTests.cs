@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using NativeAotPlayer.Core;
 using NativeAotPlayer.Core.Extraction;
 using NativeAotPlayer.Core.LiveDiscovery;
@@ -22,7 +19,7 @@ public class DiscoveryTests
     public async Task Coordinator_finds_the_allowed_stream_in_the_served_room_page(string roomUrl, LivePlatform platform, string host)
     {
         // Escaped JSON; the first address is on a host MediaUrlPolicy refuses.
-        using LocalPageServer server = new("<title>直播间</title><script>window.__INITIAL_STATE__={\"playUrls\":[" +
+        using LocalRoomServer server = new("<title>直播间</title><script>window.__INITIAL_STATE__={\"playUrls\":[" +
             "{\"url\":\"https:\\u002F\\u002Fcdn.example.com\\u002Flive\\u002Fa.flv\"}," +
             $"{{\"url\":\"https:\\u002F\\u002F{host}\\u002Flive\\u002Fa_hd.flv?x=1\\u0026y=2\"}}]}}</script>");
 
@@ -37,7 +34,7 @@ public class DiscoveryTests
     [Fact]
     public async Task Douyin_discovery_keeps_the_page_selection_and_offers_the_best_video_first()
     {
-        using LocalPageServer server = new(DouyinPage);
+        using LocalRoomServer server = new(DouyinPage);
 
         DiscoveryResult result = await new LiveDiscoveryCoordinator().DiscoverAsync("https://live.douyin.com/123456", server.Context);
 
@@ -49,13 +46,10 @@ public class DiscoveryTests
     [Fact]
     public async Task Unreachable_room_page_gives_a_failure_result()
     {
-        TcpListener closed = new(IPAddress.Loopback, 0);
-        closed.Start();
-        int port = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        LocalRoomServer closed = new("");
+        closed.Dispose();
 
-        DiscoveryResult result = await new LiveDiscoveryCoordinator().DiscoverAsync(
-            "https://live.kuaishou.com/u/abc", new DiscoveryContext(new HttpClient(new ToLocalHandler(port))));
+        DiscoveryResult result = await new LiveDiscoveryCoordinator().DiscoverAsync("https://live.kuaishou.com/u/abc", closed.Context);
 
         Assert.False(result.Ok);
         Assert.Empty(result.Candidates);
@@ -111,45 +105,4 @@ public class DiscoveryTests
     [InlineData("/stage/s.flv", null)]
     public void NormalizeUrl_unescapes_and_refuses_what_is_not_an_http_url(string input, string? expected) =>
         Assert.Equal(expected, DouyinFlvExtractor.NormalizeUrl(input));
-
-    /// <summary>Answers one request on 127.0.0.1 with a fixed page; Context sends any host there.</summary>
-    private sealed class LocalPageServer : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-
-        public LocalPageServer(string body)
-        {
-            _listener.Start();
-            Context = new DiscoveryContext(new HttpClient(new ToLocalHandler(((IPEndPoint)_listener.LocalEndpoint).Port)));
-            _ = ServeAsync(Encoding.UTF8.GetBytes(body));
-        }
-
-        public DiscoveryContext Context { get; }
-
-        private async Task ServeAsync(byte[] body)
-        {
-            using TcpClient client = await _listener.AcceptTcpClientAsync();
-            NetworkStream stream = client.GetStream();
-            using StreamReader reader = new(stream, leaveOpen: true);
-            while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
-            await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
-            await stream.WriteAsync(body);
-        }
-
-        public void Dispose() => _listener.Stop();
-    }
-
-    /// <summary>Sends every request to 127.0.0.1:port over plain HTTP and restores the address afterwards.</summary>
-    private sealed class ToLocalHandler(int port) : DelegatingHandler(new SocketsHttpHandler())
-    {
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Uri original = request.RequestUri!;
-            request.RequestUri = new UriBuilder(original) { Scheme = "http", Host = "127.0.0.1", Port = port }.Uri;
-            HttpResponseMessage response = await base.SendAsync(request, cancellationToken);
-            request.RequestUri = original;
-            return response;
-        }
-    }
 }

@@ -27,6 +27,15 @@ public sealed class LicenseServerFixture : IAsyncLifetime
     public string PrintedCode(string email) =>
         Regex.Match(_console.ToString(), Regex.Escape(email) + @": (\d+)", RegexOptions.RightToLeft).Groups[1].Value;
 
+    /// <summary>Registers a fresh account with the printed code and signs the client in.</summary>
+    public async Task SignInAsync(LicenseClient client)
+    {
+        var name = "u" + Guid.NewGuid().ToString("N")[..8];
+        await client.RegisterAsync(name, name + "@example.test", "secret123", null, default);
+        await client.RegisterAsync(name, name + "@example.test", "secret123", PrintedCode(name + "@example.test"), default);
+        await client.LoginAsync(name, "secret123", default);
+    }
+
     public async Task DisposeAsync() => await _server!.DisposeAsync();
 }
 
@@ -42,10 +51,7 @@ public sealed class LicenseClientTests(LicenseServerFixture server) : IClassFixt
     private async Task<LicenseClient> SignedInClientAsync()
     {
         var client = NewClient(server.Url);
-        var name = "u" + Guid.NewGuid().ToString("N")[..8];
-        await client.RegisterAsync(name, name + "@example.test", "secret123", null, default);
-        await client.RegisterAsync(name, name + "@example.test", "secret123", server.PrintedCode(name + "@example.test"), default);
-        await client.LoginAsync(name, "secret123", default);
+        await server.SignInAsync(client);
         return client;
     }
 

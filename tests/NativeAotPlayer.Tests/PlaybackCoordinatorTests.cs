@@ -27,13 +27,7 @@ public sealed class PlaybackCoordinatorTests(LicenseServerFixture server) : ICla
     {
         using LocalRoomServer room = new(HttpFlvDiscoverySessionTests.RoomPage);
         using LicenseClient licenseClient = new(server.Url, _secrets.Path);
-        if (signedIn)
-        {
-            var name = "p" + Guid.NewGuid().ToString("N")[..8];
-            await licenseClient.RegisterAsync(name, name + "@example.test", "secret123", null, default);
-            await licenseClient.RegisterAsync(name, name + "@example.test", "secret123", server.PrintedCode(name + "@example.test"), default);
-            await licenseClient.LoginAsync(name, "secret123", default);
-        }
+        if (signedIn) await server.SignInAsync(licenseClient);
         PlaybackCoordinator coordinator = Create(room, licenseClient);
         List<PlaybackSnapshot> changes = [];
         coordinator.StateChanged += changes.Add;
@@ -45,7 +39,7 @@ public sealed class PlaybackCoordinatorTests(LicenseServerFixture server) : ICla
         Assert.Equal([PlaybackState.Validating, PlaybackState.Capturing, PlaybackState.OpeningMedia, PlaybackState.Failed], changes.Select(change => change.State));
         Assert.Equal((PlaybackState.Failed, expected), (coordinator.Snapshot.State, coordinator.Snapshot.ErrorCode));
         Assert.Equal(changes[^1], coordinator.Snapshot);
-        Assert.Equal(HttpFlvDiscoverySessionTests.FlvUrl, coordinator.Snapshot.FlvSelection?.Url);
+        Assert.Null(coordinator.Snapshot.FlvSelection);
         Assert.Empty(_player.Calls);
 
         await coordinator.StopAsync();

@@ -92,7 +92,7 @@ public sealed class CdpBrowserSession : IFlvStreamSession
 
                 using var captureTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 captureTimeout.CancelAfter(options.CaptureTimeout);
-                var roomApiRequests = new HashSet<string>(StringComparer.Ordinal);
+                var roomApiRequests = new Dictionary<string, Uri>(StringComparer.Ordinal);
                 try
                 {
                     await foreach (var message in tab.Events.Reader.ReadAllAsync(captureTimeout.Token))
@@ -136,7 +136,7 @@ public sealed class CdpBrowserSession : IFlvStreamSession
         {
             return Result(false, null, exception.Message, exception.ErrorCode);
         }
-        catch (Exception exception) when (exception is WebSocketException or HttpRequestException or JsonException or IOException or KeyNotFoundException)
+        catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.Error("浏览器抓流失败。", exception);
             return Result(false, null, "浏览器抓流失败：" + exception.Message, PlaybackErrorCode.BrowserCaptureFailed);
@@ -186,7 +186,7 @@ public sealed class CdpBrowserSession : IFlvStreamSession
     private async Task<(string? FlvUrl, FlvExtractionResult? Selection, bool IsCandidate)> ReadStreamAsync(
         CdpConnection tab,
         JsonElement message,
-        HashSet<string> roomApiRequests,
+        Dictionary<string, Uri> roomApiRequests,
         CancellationToken cancellationToken)
     {
         switch (message.GetProperty("method").GetString())
@@ -194,11 +194,11 @@ public sealed class CdpBrowserSession : IFlvStreamSession
             case "Network.responseReceived":
                 if (!BrowserResponseFilter.TryReadCandidateResponse(message, out var requestId, out var uri)) break;
                 if (MediaUrlPolicy.IsAllowedPlayable(uri!)) return (uri!.AbsoluteUri, null, true);
-                roomApiRequests.Add(requestId);
+                roomApiRequests[requestId] = uri!;
                 return (null, null, true);
             case "Network.loadingFinished":
                 var finishedId = message.GetProperty("params").GetProperty("requestId").GetString()!;
-                if (!roomApiRequests.Remove(finishedId)) break;
+                if (!roomApiRequests.Remove(finishedId, out var roomApiUri)) break;
                 JsonElement body;
                 try
                 {
@@ -215,8 +215,10 @@ public sealed class CdpBrowserSession : IFlvStreamSession
                 {
                     text = Encoding.UTF8.GetString(Convert.FromBase64String(text));
                 }
-                var selection = _extractor.ExtractFlvSelectionFromHtml(text);
-                if (selection is not null) return (selection.Url, selection, false);
+                var selection = _extractor.ExtractFlvSelectionFromResponse(
+                    new CapturedResponse(roomApiUri.AbsoluteUri, roomApiUri.Host, 200, text));
+                if (selection is not null && MediaUrlPolicy.TryValidatePlayable(selection.Url, out _))
+                    return (selection.Url, selection, false);
                 break;
         }
         return (null, null, false);
@@ -245,7 +247,7 @@ public sealed class CdpBrowserSession : IFlvStreamSession
     {
         if (_browser is { HasExited: false }) return;
         await StopBrowserAsync();
-        _profileDirectory ??= Path.Combine(Path.GetTempPath(), "belvoDex-cdp-" + Guid.NewGuid().ToString("N"));
+        _profileDirectory ??= Path.Combine(Path.GetTempPath(), "cdp-profile-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(_profileDirectory);
         var portFile = Path.Combine(_profileDirectory, "DevToolsActivePort");
         File.Delete(portFile);
@@ -383,6 +385,8 @@ public sealed class CdpBrowserSession : IFlvStreamSession
             var id = Interlocked.Increment(ref _nextId);
             var answer = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
             _pending[id] = answer;
+            // A command sent after the connection dropped would otherwise wait for ever.
+            if (_receiveLoop.IsCompleted) answer.TrySetException(new WebSocketException("浏览器调试连接已断开。"));
             var buffer = new ArrayBufferWriter<byte>();
             using (var writer = new Utf8JsonWriter(buffer))
             {

@@ -8,13 +8,9 @@ namespace NativeAotPlayer.Core.LiveDiscovery;
 /// </summary>
 public sealed class DiscoveryContext
 {
-    public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(15);
-
-    public DiscoveryContext(HttpClient client, bool requireAllowedMediaHost = true, TimeSpan? timeout = null)
+    public DiscoveryContext(HttpClient client)
     {
-        Client = client ?? throw new ArgumentNullException(nameof(client));
-        RequireAllowedMediaHost = requireAllowedMediaHost;
-        Timeout = timeout ?? DefaultTimeout;
+        Client = client;
     }
 
     /// <summary>One shared client for the whole process, with cookies off and decompression on.</summary>
@@ -27,9 +23,9 @@ public sealed class DiscoveryContext
 
     public HttpClient Client { get; }
 
-    public bool RequireAllowedMediaHost { get; }
+    public bool RequireAllowedMediaHost { get; } = true;
 
-    public TimeSpan Timeout { get; }
+    public TimeSpan Timeout { get; } = TimeSpan.FromSeconds(15);
 
     /// <summary>Linked to the caller's token and cancelled after Timeout.</summary>
     public CancellationTokenSource CreateTimeoutSource(CancellationToken cancellationToken)

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using NativeAotPlayer.Core.Browser;
+using NativeAotPlayer.Core.Extraction;
 using NativeAotPlayer.Core.Logging;
 
 namespace NativeAotPlayer.Core.LiveDiscovery;
@@ -66,7 +67,11 @@ public sealed class HttpFlvDiscoverySession : IFlvStreamSession
                 Platform: result.Platform, FinalUrl: result.FinalUrl);
         }
 
-        var flvUrl = result.PreferredSelection?.Url ?? result.BestPlayable?.Url;
+        // The page's own selection counts only where the media policy allows its address.
+        var selection = result.PreferredSelection is { } preferred && MediaUrlPolicy.TryValidatePlayable(preferred.Url, out _)
+            ? preferred
+            : null;
+        var flvUrl = selection?.Url ?? result.BestPlayable?.Url;
         if (flvUrl is null)
         {
             // A challenge page is reported as blocked; anything else without a stream falls back
@@ -81,7 +86,7 @@ public sealed class HttpFlvDiscoverySession : IFlvStreamSession
 
         _logger.Info("HTTP 快速发现命中直播流：" + _logger.RedactUrl(flvUrl));
         return new GrabResult(true, flvUrl, "已通过 HTTP 快速发现找到直播流。", elapsed,
-            FlvSelection: result.PreferredSelection, PageTitle: result.RoomTitle, Diagnostics: diagnostics,
+            FlvSelection: selection, PageTitle: result.RoomTitle, Diagnostics: diagnostics,
             Platform: result.Platform, FinalUrl: result.FinalUrl);
     }
 

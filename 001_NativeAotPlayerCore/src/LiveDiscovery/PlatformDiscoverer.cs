@@ -72,8 +72,8 @@ public abstract class PlatformDiscovererBase : IPlatformDiscoverer
     }
 
     /// <summary>
-    /// Source success and challenge are always passed as false to the constructor; the challenge
-    /// state travels through HasChallenge and the diagnostics instead.
+    /// Rate limit and challenge are passed as false to the constructor and then set from the
+    /// diagnostics.
     /// </summary>
     protected static DiscoveryResult Result(LiveRoomAddress room, IReadOnlyList<StreamCandidate> candidates,
         string finalUrl, HttpStatusCode status, string? title, DiscoveryDiagnostics diagnostics,
