@@ -27,13 +27,17 @@ public class AppStartTests
         var gate = new ShutdownTaskGate();
         var runs = 0;
         var release = new TaskCompletionSource();
+        Task? reentered = null;
+        Task Count() { runs++; return Task.CompletedTask; }
 
-        var first = gate.RunAsync(async () => { runs++; await release.Task; });
-        var second = gate.RunAsync(() => { runs++; return Task.CompletedTask; });
+        // The shutdown's synchronous part calls the gate again on the same thread.
+        var first = gate.RunAsync(async () => { runs++; reentered = gate.RunAsync(Count); await release.Task; });
+        var second = gate.RunAsync(Count);
         release.SetResult();
         await second;
 
         Assert.Same(first, second);
+        Assert.Same(first, reentered);
         Assert.Equal(1, runs);
     }
 

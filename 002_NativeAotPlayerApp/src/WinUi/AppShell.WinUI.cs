@@ -43,7 +43,7 @@ internal partial class MainWindow
             }
             if (snapshot.State == PlaybackState.Idle && previous != PlaybackState.Idle)
             {
-                RefreshLicenseAfterPlaybackSessionAsync(_lifetimeCts.Token);
+                _ = RefreshLicenseAfterPlaybackSessionAsync(_lifetimeCts.Token);
             }
         });
     }

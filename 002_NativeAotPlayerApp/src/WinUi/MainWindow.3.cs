@@ -63,7 +63,11 @@ internal partial class MainWindow
         }
         // The password boxes are read inside the lambda, after the dialog has closed; their values
         // stay readable because the controls are still referenced here.
-        await RunLicenseOperationAsync("正在修改密码...", ct => _licenseClient.ChangePasswordAsync(currentPasswordBox.Password, newPasswordBox.Password, ct));
+        await RunLicenseOperationAsync("正在修改密码...", async ct =>
+        {
+            await _licenseClient.ChangePasswordAsync(currentPasswordBox.Password, newPasswordBox.Password, ct);
+            SetStatus("密码已修改。");
+        });
     }
 
     private async void DeleteLocalData_Click(object sender, RoutedEventArgs e)

@@ -133,7 +133,11 @@ internal partial class MainWindow : Window, IAsyncDisposable
 
     private async Task ShowDeviceManagementDialogAsync()
     {
-        await RunLicenseOperationAsync("正在加载设备...", ManageDevicesAsync, false, null);
+        await RunLicenseOperationAsync("正在加载设备...", async cancellationToken =>
+        {
+            await ManageDevicesAsync(cancellationToken);
+            SetStatus("设备管理已关闭。");
+        }, false, null);
     }
 
     private async void ContactSupportButton_Click(object sender, RoutedEventArgs args)
@@ -350,7 +354,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
         // Attaching page content is queued to the dispatcher so it runs after the current Loaded
         // handler has returned.
         _ = _dispatcherQueue.TryEnqueue(AttachPageContentToModernShell);
-        _ = PasteClipboardUrlIfSupportedAsync();
+        _ = TryReadClipboardUrlAsync(showUnavailableMessage: false, suggestOnly: true);
         LoadPlaybackHistory();
     }
 

@@ -328,7 +328,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
 
         try
         {
-            // Only the PausedTimedLive state resumes; every other state, including ones that are
+            // Only the Paused state resumes; every other state, including ones that are
             // not playing, is treated as a pause request.
             if (_latestPlaybackSnapshot.State == PlaybackState.Paused)
             {

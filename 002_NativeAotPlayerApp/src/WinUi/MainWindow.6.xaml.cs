@@ -28,7 +28,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
 	private async void ConfirmAndLogoutAsync()
 	{
 		var state = this._coordinator.Snapshot.State;
-		// Any state except Idle or Stopped counts as an active session, which switches the dialog
+		// Any state except Idle or Failed counts as an active session, which switches the dialog
 		// to the stronger warning.
 		bool isPlaybackSession =
 			state != PlaybackState.Idle &&

@@ -90,4 +90,24 @@ partial class MainWindow
             || key.Contains("email", StringComparison.OrdinalIgnoreCase)
             || key.Contains("secret", StringComparison.OrdinalIgnoreCase);
     }
+
+    /// <summary>
+    /// Keeps the latest support diagnostics in Documents\belvoDex\diagnostics-最近诊断.txt; false when
+    /// the file cannot be written.
+    /// </summary>
+    private async Task<bool> TrySaveSupportDiagnosticsAsync(string diagnostics)
+    {
+        try
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "belvoDex");
+            Directory.CreateDirectory(folder);
+            await File.WriteAllTextAsync(Path.Combine(folder, "diagnostics-最近诊断.txt"), diagnostics, _lifetimeCts.Token);
+            return true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            _logger.Error("保存客服诊断信息失败。", exception);
+            return false;
+        }
+    }
 }

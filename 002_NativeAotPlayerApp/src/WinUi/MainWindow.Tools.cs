@@ -53,8 +53,12 @@ internal partial class MainWindow
 
     private async void PasteButton_Click(object sender, RoutedEventArgs args)
     {
+        var previous = UrlTextBox.Text;
         await PasteClipboardUrlAsync(showUnavailableMessage: true, suggestOnly: false);
-        UrlInput.Text = UrlTextBox.Text;
+        if (UrlTextBox.Text != previous)
+        {
+            UrlInput.Text = UrlTextBox.Text;
+        }
     }
 
     private async void OpenFileButton_Click(object sender, RoutedEventArgs args)
@@ -93,27 +97,14 @@ internal partial class MainWindow
 
     private void HomeAddressButton_Click(object sender, RoutedEventArgs args)
     {
-        SetPlaybackAddress(UrlInput.Text.Trim());
-        StartOpen();
-    }
+        var address = UrlInput.Text.Trim();
+        if (address.Length == 0)
+        {
+            SetStatus("请先输入直播原地址。");
+            return;
+        }
 
-    /// <summary>
-    /// Keeps the latest support diagnostics in Documents\belvoDex\diagnostics-最近诊断.txt; false when
-    /// the file cannot be written.
-    /// </summary>
-    private async Task<bool> TrySaveSupportDiagnosticsAsync(string diagnostics)
-    {
-        try
-        {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "belvoDex");
-            Directory.CreateDirectory(folder);
-            await File.WriteAllTextAsync(Path.Combine(folder, "diagnostics-最近诊断.txt"), diagnostics, _lifetimeCts.Token);
-            return true;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            _logger.Error("保存客服诊断信息失败。", exception);
-            return false;
-        }
+        SetPlaybackAddress(address);
+        StartOpen();
     }
 }

@@ -138,14 +138,14 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
     {
         // Single-flight gate for opening: only the caller that flips _openRequestPending from 0 to
         // 1 proceeds. Every early return below must reset it to 0, or opening stays blocked until
-        // restart; on the success path OpenAsync resets it in its finally block.
+        // restart; on the success path OpenPlaybackAsync resets it in its finally block.
         if (Interlocked.CompareExchange(ref _openRequestPending, 1, 0) != 0)
         {
             return;
         }
 
         var state = _coordinator.Snapshot.State;
-        // Opening is allowed only from Stopped or Failed, so a new room never starts on top of one
+        // Opening is allowed only from Idle or Failed, so a new room never starts on top of one
         // that is still loading or playing.
         var canOpen = state is PlaybackState.Idle or PlaybackState.Failed;
         if (!canOpen)
@@ -201,8 +201,8 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
         }
 
         _currentPlaybackTitle = null;
-        // Fire-and-forget: exceptions are handled inside OpenAsync. The snapshot is applied right
-        // away so the UI reflects the state before the async work runs.
+        // Fire-and-forget: exceptions are handled inside OpenPlaybackAsync. The snapshot is applied
+        // right away so the UI reflects the state before the async work runs.
         _ = OpenPlaybackAsync(
             normalizedUrl,
             includeVideo,

@@ -11,23 +11,28 @@ internal sealed class ShutdownTaskGate
 
     public Task RunAsync(Func<Task> shutdown)
     {
+        Task<Task> run;
         lock (_sync)
         {
-            if (_shutdown is null)
+            if (_shutdown is not null)
             {
-                // Started on the caller's thread: App's shutdown closes windows and calls Exit on
-                // the UI thread. A synchronous throw ends up in the task like an asynchronous one.
-                _shutdown = Run(shutdown);
-                _shutdown.ContinueWith(
-                    static task => _ = task.Exception,
-                    CancellationToken.None,
-                    TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
-                    TaskScheduler.Default);
+                return _shutdown;
             }
 
-            return _shutdown;
+            // The task is published before the shutdown starts, so a call from the shutdown's own
+            // synchronous part gets it instead of running the shutdown again.
+            run = new Task<Task>(shutdown);
+            _shutdown = run.Unwrap();
+            _shutdown.ContinueWith(
+                static task => _ = task.Exception,
+                CancellationToken.None,
+                TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
+                TaskScheduler.Default);
         }
 
-        static async Task Run(Func<Task> shutdown) => await shutdown();
+        // Started on the caller's thread: App's shutdown closes windows and calls Exit on the UI
+        // thread. A synchronous throw ends up in the task like an asynchronous one.
+        run.RunSynchronously();
+        return _shutdown;
     }
 }
