@@ -30,6 +30,7 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
     private NativeMediaPlayer? _player;
     private DispatcherQueueTimer? _renderTimer;
     private VideoFrameQueue.QueuedFrame? _pendingFrame;
+    private FfmpegVideoFrame? _drawnFrame;
     private WriteableBitmap? _bitmap;
     private bool _applyingViewModel;
 
@@ -106,10 +107,11 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
         return false;
     }
 
+    /// <summary>The frame last drawn, which a screenshot saves; false while none is shown.</summary>
     internal bool TryGetCurrentVideoFrame([NotNullWhen(true)] out FfmpegVideoFrame? frame)
     {
-        frame = null;
-        return _player?.TryGetCurrentVideoFrame(out frame) == true;
+        frame = _drawnFrame;
+        return frame is not null;
     }
 
     internal void PauseVideo()
@@ -121,7 +123,10 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
     internal void ResumeVideo()
     {
         _player?.ResumeVideo();
-        _renderTimer?.Start();
+        if (_player?.HasVideo == true)
+        {
+            _renderTimer?.Start();
+        }
     }
 
     internal void StopVideo()
@@ -211,6 +216,7 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
     {
         _renderTimer?.Stop();
         _pendingFrame = null;
+        _drawnFrame = null;
         VideoImage.Visibility = Visibility.Collapsed;
         ScreenshotButton.IsEnabled = false;
     }
@@ -270,6 +276,7 @@ public sealed partial class PlaybackStatusControl : UserControl, IAsyncDisposabl
 
         frame.BgraPixels.CopyTo(_bitmap.PixelBuffer);
         _bitmap.Invalidate();
+        _drawnFrame = frame;
         VideoImage.Visibility = Visibility.Visible;
         ScreenshotButton.IsEnabled = true;
     }
