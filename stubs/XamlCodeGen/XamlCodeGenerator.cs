@@ -82,10 +82,6 @@ internal static class XamlDiagnostics
         "XCG0004", "Missing event handler", "'{0}' has no method '{1}' to handle event '{2}'",
         Category, DiagnosticSeverity.Error, true);
 
-    public static readonly DiagnosticDescriptor DuplicateName = new(
-        "XCG0005", "Duplicate x:Name", "The name '{0}' is already declared in this XAML",
-        Category, DiagnosticSeverity.Error, true);
-
     public static readonly DiagnosticDescriptor Unsupported = new(
         "XCG0006", "Not supported by the XAML stand-in", "{0}",
         Category, DiagnosticSeverity.Error, true);

@@ -152,8 +152,8 @@ internal static class XamlEmitter
     }
 
     /// <summary>
-    /// The x:Bind connector: Update writes each source value into its target; OneWay/TwoWay follow the
-    /// source's dependency property, and TwoWay writes the target's changes back to the source.
+    /// The x:Bind connector: Update writes each source value into its target, follows the source's
+    /// dependency property, and writes the target's changes back to the source (TwoWay).
     /// </summary>
     private static void EmitBindings(StringBuilder code, XamlPage page)
     {
@@ -194,7 +194,7 @@ internal static class XamlEmitter
             var id = group.Key.Id;
             code.AppendLine($"                    case {id}: // {page.RelativePath} line {group.Key.Line}");
             code.AppendLine($"                        this.obj{id} = ({FullName(group.Key.Type)})target;");
-            foreach (var binding in group.Where(static binding => binding.Mode == "TwoWay"))
+            foreach (var binding in group)
             {
                 code.AppendLine($"                        this.obj{id}.RegisterPropertyChangedCallback({binding.TargetDependencyProperty}, (sender, property) =>");
                 code.AppendLine("                        {");

@@ -22,7 +22,7 @@ internal sealed class XamlConnection(int id, int line, INamedTypeSymbol type)
     public List<(string Event, string Handler)> Events { get; } = [];
 }
 
-/// <summary>One x:Bind: the target element's property and the source path below the class.</summary>
+/// <summary>One TwoWay x:Bind: the target element's property and the source path below the class.</summary>
 internal sealed record XamlBinding(
     XamlConnection Target,
     string TargetProperty,
@@ -30,7 +30,6 @@ internal sealed record XamlBinding(
     string SourcePath,
     string? SourceOwnerPath,
     string? SourceDependencyProperty,
-    string Mode,
     string ToTarget,
     string ToSource);
 
@@ -56,16 +55,6 @@ internal sealed class XamlPage
         "Microsoft.UI.Xaml.Navigation",
         "Microsoft.UI.Xaml",
     ];
-
-    // XAML intrinsic types (x:String, x:Double, ...).
-    private static readonly Dictionary<string, string> IntrinsicTypes = new()
-    {
-        ["Boolean"] = "System.Boolean",
-        ["Double"] = "System.Double",
-        ["Int32"] = "System.Int32",
-        ["Object"] = "System.Object",
-        ["String"] = "System.String",
-    };
 
     private static readonly Regex BindPath = new(@"^[A-Za-z_][A-Za-z0-9_]*(\.[A-Za-z_][A-Za-z0-9_]*)*$");
 
@@ -252,15 +241,10 @@ internal sealed class XamlPage
         return connection;
     }
 
+    /// <summary>A duplicate name gives a duplicate field, which the C# compiler rejects.</summary>
     private void DeclareName(XAttribute attribute, XamlConnection connection)
     {
-        if (_names.ContainsKey(attribute.Value))
-        {
-            Report(XamlDiagnostics.DuplicateName, attribute, attribute.Name.LocalName.Length, attribute.Value);
-            return;
-        }
-
-        _names.Add(attribute.Value, connection.Type);
+        _names[attribute.Value] = connection.Type;
         connection.FieldName = attribute.Value;
     }
 
@@ -285,8 +269,8 @@ internal sealed class XamlPage
     }
 
     /// <summary>
-    /// {x:Bind Path[, Mode=OneTime|OneWay|TwoWay]} with a dotted path of fields/properties from the
-    /// class; the first step may be a field this XAML declares with x:Name.
+    /// {x:Bind Path, Mode=TwoWay} (the form the project uses) with a dotted path of fields/properties
+    /// from the class; the first step may be a field this XAML declares with x:Name.
     /// </summary>
     private void AddBinding(XAttribute attribute, IPropertySymbol targetProperty, XamlConnection? connection)
     {
@@ -301,7 +285,7 @@ internal sealed class XamlPage
         }
 
         string? path = null;
-        var mode = "OneTime";
+        var twoWay = false;
         foreach (var part in body.Substring(7, body.Length - 8).Split(',').Select(static part => part.Trim()))
         {
             var equals = part.IndexOf('=');
@@ -311,9 +295,9 @@ internal sealed class XamlPage
             {
                 path = value;
             }
-            else if (key == "Mode" && value is "OneTime" or "OneWay" or "TwoWay")
+            else if (key == "Mode" && value == "TwoWay")
             {
-                mode = value;
+                twoWay = true;
             }
             else
             {
@@ -322,9 +306,9 @@ internal sealed class XamlPage
             }
         }
 
-        if (path is null || !BindPath.IsMatch(path))
+        if (path is null || !BindPath.IsMatch(path) || !twoWay)
         {
-            Unsupported($"path '{path}'");
+            Unsupported(twoWay ? $"path '{path}'" : "without Mode=TwoWay");
             return;
         }
 
@@ -345,14 +329,14 @@ internal sealed class XamlPage
         }
 
         var targetDp = DependencyProperty(connection.Type, targetProperty.Name);
-        if (mode == "TwoWay" && targetDp is null)
+        if (targetDp is null)
         {
             Unsupported($"TwoWay to '{targetProperty.Name}', which is not a dependency property,");
             return;
         }
 
         var ownerPath = steps.Length > 1 ? string.Join(".", steps.Take(steps.Length - 1)) : null;
-        var sourceDp = mode != "OneTime" && owner is not null ? DependencyProperty(owner, steps[steps.Length - 1]) : null;
+        var sourceDp = owner is not null ? DependencyProperty(owner, steps[steps.Length - 1]) : null;
         var source = "this.dataRoot." + path;
         var target = $"this.obj{connection.Id}.{targetProperty.Name}";
         Bindings.Add(new XamlBinding(
@@ -362,9 +346,8 @@ internal sealed class XamlPage
             path,
             ownerPath,
             sourceDp,
-            mode,
             Convert(attribute, current, targetProperty.Type, source),
-            mode == "TwoWay" ? Convert(attribute, targetProperty.Type, current, target) : ""));
+            Convert(attribute, targetProperty.Type, current, target)));
     }
 
     private string Convert(XAttribute attribute, ITypeSymbol from, ITypeSymbol to, string expression)
@@ -391,8 +374,9 @@ internal sealed class XamlPage
             ? DefaultNamespaces.Select(ns => ns + "." + name)
             : uri.StartsWith("using:", StringComparison.Ordinal)
                 ? [uri.Substring(6) + "." + name]
-                : uri == XamlNamespace && IntrinsicTypes.TryGetValue(name, out var intrinsic)
-                    ? [intrinsic]
+                // x:Double, the one XAML intrinsic type the project uses.
+                : uri == XamlNamespace && name == "Double"
+                    ? ["System.Double"]
                     : [];
         foreach (var candidate in candidates)
         {

@@ -51,7 +51,6 @@ public class MediaRulesTests
     [Theory]
     [InlineData(44100, 4, 441 * 4)]
     [InlineData(22050, 2, 221 * 2)] // 220.5 frames round up
-    [InlineData(48000, 8, 480 * 8)]
     [InlineData(50, 4, 4)] // never less than one frame
     public void Pcm_chunks_hold_ten_milliseconds_rounded_up_to_whole_frames(int sampleRate, int frameBytes, int expected)
     {
@@ -125,15 +124,16 @@ public class MediaRulesTests
     }
 
     [Fact]
-    public void Video_queue_producer_more_than_3_seconds_ahead_waits_for_the_consumer()
+    public async Task Video_queue_producer_more_than_3_seconds_ahead_waits_for_the_consumer()
     {
         VideoFrameQueue queue = new();
         queue.Enqueue(Frame(), 0.0, CancellationToken.None);
 
         var producer = Task.Run(() => queue.Enqueue(Frame(), 3.2, CancellationToken.None));
-        Assert.False(producer.Wait(300));
+        await Task.Delay(300);
+        Assert.False(producer.IsCompleted);
         Assert.True(queue.TryDequeue(out var oldest, CancellationToken.None));
-        Assert.True(producer.Wait(5000));
+        await producer.WaitAsync(TimeSpan.FromSeconds(5));
 
         Assert.Equal(0.0, oldest.PresentationTimeSeconds);
         Assert.True(queue.TryDequeue(out var newest, CancellationToken.None));

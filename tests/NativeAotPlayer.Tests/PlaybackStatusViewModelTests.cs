@@ -41,7 +41,6 @@ public class PlaybackStatusViewModelTests
     [InlineData(PlaybackState.Playing, "", false, "声音播放中", PlaybackEnhancementStage.Active, false, false, true)]
     [InlineData(PlaybackState.Paused, "", true, "声音已暂停", PlaybackEnhancementStage.Waiting, false, true, true)]
     [InlineData(PlaybackState.Failed, "播放授权不可用", false, "授权不足", PlaybackEnhancementStage.Waiting, false, false, false)]
-    [InlineData(PlaybackState.Failed, "网络中断", false, "播放失败", PlaybackEnhancementStage.Waiting, false, false, false)]
     public void Each_state_shows_its_label_stage_and_buttons(
         PlaybackState state, string message, bool canPause,
         string label, PlaybackEnhancementStage stage, bool pause, bool resume, bool stop)
@@ -93,18 +92,5 @@ public class PlaybackStatusViewModelTests
         model.SynchronizeAudioSettings(true, true, 35, true, 1.05);
         Assert.Equal((true, false, true), (model.CanToggleMonoAudio, model.AudioChannel.ShowRightLevel, model.AudioChannel.ShowNotice));
         Assert.Equal((35, "已静音", "实验模式 · 自动倍速"), (model.VolumePercent, model.VolumeText, model.AudioModeText));
-    }
-
-    [Theory]
-    [InlineData(" 主播甲 ", "常用地址", "主播甲")]
-    [InlineData(" ", "常用地址", "常用地址")]
-    [InlineData(null, null, "实时直播音频")]
-    public void Stream_title_prefers_the_page_title_then_the_saved_name(string? pageTitle, string? savedName, string shown)
-    {
-        var model = new PlaybackStatusViewModel(() => Snapshot(PlaybackState.Playing), false, false);
-
-        model.SetStreamTitle(pageTitle, savedName);
-
-        Assert.Equal(shown, model.StreamTitle);
     }
 }

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using NativeAotPlayer.App.Interop;
 using NativeAotPlayer.Core;
 
 namespace NativeAotPlayer.App.Media;
@@ -33,8 +32,8 @@ internal static unsafe partial class FfmpegNative
     private static readonly Lazy<FfmpegLayout> LoadedLayout = new(Load);
 
     /// <summary>
-    /// The struct offsets of the loaded FFmpeg; the first use registers the library resolver and
-    /// checks the version before any other FFmpeg call.
+    /// The struct offsets of the loaded FFmpeg; the first use checks the version before any other
+    /// FFmpeg call (the player's constructor has registered the library resolver).
     /// </summary>
     internal static FfmpegLayout Layout => LoadedLayout.Value;
 
@@ -42,7 +41,6 @@ internal static unsafe partial class FfmpegNative
 
     private static FfmpegLayout Load()
     {
-        NativeLibraryResolver.EnsureRegistered();
         var major = (int)(avcodec_version() >> 16);
         var layout = FfmpegLayout.ForAvCodecMajor(major) ?? throw new PlaybackException(
             $"不支持的 FFmpeg 版本：libavcodec {major}（支持 59 即 FFmpeg 5.1，或 61 即 FFmpeg 7.x）。",
@@ -236,7 +234,6 @@ internal sealed record FfmpegLayout(
     int FrameBestEffortTimestamp,
     int FrameChannelLayout)
 {
-    internal const int FormatStreamCount = 44;
     internal const int FormatStreams = 48;
     internal const int FrameData = 0;
     internal const int FrameLineSizes = 64;

@@ -1,3 +1,4 @@
+using NativeAotPlayer.App.WinUi;
 using NativeAotPlayer.Core;
 using NativeAotPlayer.Core.Licensing;
 
@@ -36,7 +37,6 @@ internal sealed class PlaybackStatusViewModel
     internal bool IsMuted { get; private set; }
     internal double PlaybackSpeed { get; private set; } = 1;
 
-    internal PlaybackState State => _snapshot.State;
     internal string StatusText => PlayerUiPolicy.GetPlaybackStatusLabel(_snapshot);
     internal string CenterStatusText => PlayerUiPolicy.GetCenterStatusText(_snapshot.State);
     internal string StreamTitle => PlayerUiPolicy.GetStreamTitle(_pageTitle, _commonAddressName);
@@ -44,15 +44,7 @@ internal sealed class PlaybackStatusViewModel
     internal PlaybackEnhancementStage EnhancementStage => PlayerUiPolicy.GetEnhancementStage(_snapshot.State);
     internal double EnhancementProgress => PlayerUiPolicy.GetEnhancementProgress(EnhancementStage);
 
-    internal string ElapsedText
-    {
-        get
-        {
-            // TotalHours keeps long sessions counting up: 26 h 5 m 3 s shows as "26:05:03".
-            var elapsed = _snapshot.Elapsed < TimeSpan.Zero ? TimeSpan.Zero : _snapshot.Elapsed;
-            return $"{(int)elapsed.TotalHours:00}:{elapsed.Minutes:00}:{elapsed.Seconds:00}";
-        }
-    }
+    internal string ElapsedText => MainWindow.FormatElapsed(_snapshot.Elapsed);
 
     /// <summary>Levels show only while a session with audio output is playing or paused.</summary>
     internal bool ShowAudioLevels =>

@@ -324,7 +324,7 @@ internal partial class MainWindow
         return !_experimentalMonoAudio && snapshot.AudioChannels != 1 ? Math.Max(left, right) : left;
     }
 
-    private static string FormatElapsed(TimeSpan elapsed)
+    internal static string FormatElapsed(TimeSpan elapsed)
     {
         var safeElapsed = elapsed < TimeSpan.Zero ? TimeSpan.Zero : elapsed;
         // TotalHours is used so durations over 24 hours keep counting up instead of wrapping. For
