@@ -1,10 +1,13 @@
 // Stand-in for the licence/account server, which cannot be had here. It serves only the paths
 // LicenseClient calls, with Core's request and response types and the same camelCase JSON, and keeps
 // everything in memory. Sign-in works (verification codes are printed to the console); every
-// licence check refuses (no licence, no trial, no card, no playback session); billing answers
-// unpaid: orders and recharges stay pending and the balance stays zero. Nothing here grants a
-// licence or marks anything paid.
+// licence check refuses (no licence, no card, no playback session; a free trial is offered, and
+// claiming it is refused); billing answers unpaid: orders and recharges stay pending until their
+// 15 minutes pass, then read as expired, and the balance stays zero. Their QR address serves a
+// blank placeholder image from this server, with no code in it. Nothing here grants a licence or
+// marks anything paid.
 // Start: dotnet run --project stubs/LicenseServer --urls http://127.0.0.1:5080
+// (the app takes only https QR addresses: for the purchase dialog use --urls https://127.0.0.1:5443)
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -69,6 +72,8 @@ public static class LicenseServerApp
         }
 
         app.MapGet("/health", () => Results.Ok());
+        var qrPlaceholder = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "qr-placeholder.png"));
+        app.MapGet("/payment-qr/{tradeOrderId}", (string tradeOrderId) => Results.Bytes(qrPlaceholder, "image/png"));
         app.MapGet("/api/public/content/announcement", () =>
             Results.Ok(new PublicAnnouncement(false, "", new ClientAnnouncement("", []), null)));
         app.MapPost("/api/client/analytics/events", (AnonymousAnalyticsBatchRequest batch) =>
@@ -168,7 +173,7 @@ public static class LicenseServerApp
                 ? Results.NoContent()
                 : Error(404, "CommonAddress:NotFound", "常用地址不存在。")));
 
-        // The account holds no licence, and nothing can give it one.
+        // The account holds no licence, and nothing can give it one: the offered trial's claim is refused.
         client.MapGet("/license", (HttpContext http) => Locked(Me(http), account =>
             Results.Ok(new LicenseSummary(false, null, "None", 0, account.Devices.Count(device => device.IsBound)))));
         foreach (var path in new[]
@@ -185,7 +190,8 @@ public static class LicenseServerApp
             client.Map($"/{family}/{{**rest}}", () => Error(403, "Licensing:FeatureUnavailable", "此服务器不提供推广功能。"));
         }
 
-        // Billing: nothing is ever paid, so orders and recharges stay pending and the balance zero.
+        // Billing: nothing is ever paid, so orders and recharges stay pending until they expire, and
+        // the balance stays zero.
         client.MapGet("/payment/products", () => Results.Ok(products));
         client.MapPost("/payment/orders", (HttpContext http, CreatePaymentOrderRequest request) =>
         {
@@ -193,7 +199,7 @@ public static class LicenseServerApp
                 return Error(400, "Licensing:ValidationError", "商品不存在。");
             var (id, tradeOrderId, now) = NewOrder();
             var order = new PaymentOrder(id, tradeOrderId, PaymentOrderStatus.Pending, amount, product.Name,
-                PaymentUrl(tradeOrderId), PaymentUrl(tradeOrderId) + "/qr", now.AddMinutes(15), null);
+                PaymentUrl(tradeOrderId), QrCodeUrl(http, tradeOrderId), now.AddMinutes(15), null);
             var summary = new PaymentOrderSummary(id, tradeOrderId, product.ProductCode, product.Name, amount, product.Type,
                 product.DurationValue, product.DurationUnit, product.IsPermanent, request.TimedHours ?? product.TimedHours,
                 PaymentOrderStatus.Pending, now, order.ExpiresAt, null);
@@ -205,12 +211,13 @@ public static class LicenseServerApp
         });
         client.MapGet("/payment/orders/{id:guid}", (HttpContext http, Guid id) => Locked(Me(http), account =>
             account.Orders.FirstOrDefault(entry => entry.Order.OrderId == id).Order is { } order
-                ? Results.Ok(order)
+                ? Results.Ok(order with { Status = Current(order.Status, order.ExpiresAt) })
                 : Error(404, "PaymentOrder:NotFound", "订单不存在。")));
         client.MapGet("/payment/orders", (HttpContext http, int page, int pageSize, PaymentOrderStatus? status) =>
             Locked(Me(http), account =>
             {
-                var all = account.Orders.Select(entry => entry.Summary).Where(summary => status is null || summary.Status == status)
+                var all = account.Orders.Select(entry => entry.Summary with { Status = Current(entry.Summary.Status, entry.Order.ExpiresAt) })
+                    .Where(summary => status is null || summary.Status == status)
                     .OrderByDescending(summary => summary.CreatedAt).ToArray();
                 var totalPages = (all.Length + pageSize - 1) / pageSize;
                 return Results.Ok(new PaymentOrderListResult(
@@ -236,7 +243,7 @@ public static class LicenseServerApp
                 return Error(400, "Licensing:InvalidRechargeAmount", "充值金额无效。");
             var (id, tradeOrderId, now) = NewOrder();
             var recharge = new BalanceRechargeOrder(id, tradeOrderId, request.Amount, PaymentOrderStatus.Pending,
-                PaymentUrl(tradeOrderId), PaymentUrl(tradeOrderId) + "/qr", now.AddMinutes(15), null);
+                PaymentUrl(tradeOrderId), QrCodeUrl(http, tradeOrderId), now.AddMinutes(15), null);
             return Locked(Me(http), account =>
             {
                 account.Recharges.Add(recharge);
@@ -245,7 +252,7 @@ public static class LicenseServerApp
         });
         client.MapGet("/balance/recharges/{id:guid}", (HttpContext http, Guid id) => Locked(Me(http), account =>
             account.Recharges.FirstOrDefault(recharge => recharge.OrderId == id) is { } recharge
-                ? Results.Ok(recharge)
+                ? Results.Ok(recharge with { Status = Current(recharge.Status, recharge.ExpiresAt) })
                 : Error(404, "PaymentOrder:NotFound", "充值订单不存在。")));
         client.MapPost("/balance/purchase", (BalancePurchaseRequest _) =>
             Error(400, "Licensing:InsufficientBalance", "余额不足。"));
@@ -279,6 +286,14 @@ public static class LicenseServerApp
     // No payment provider stands behind this address: it never resolves, and nothing is ever paid.
     private static string PaymentUrl(string tradeOrderId) => $"https://payment.invalid/{tradeOrderId}";
 
+    // The blank placeholder on this server's own address, as the client reached it.
+    private static string QrCodeUrl(HttpContext http, string tradeOrderId) =>
+        $"{http.Request.Scheme}://{http.Request.Host}/payment-qr/{tradeOrderId}";
+
+    // An unpaid order or recharge expires with its payment window.
+    private static PaymentOrderStatus Current(PaymentOrderStatus status, DateTime expiresAt) =>
+        status == PaymentOrderStatus.Pending && expiresAt <= DateTime.UtcNow ? PaymentOrderStatus.Expired : status;
+
     private static IResult SaveAddress(Account account, CommonAddressRequest request, Predicate<ServerCommonAddress> match, bool mayAdd) =>
         Locked(account, _ =>
         {
@@ -299,7 +314,7 @@ public static class LicenseServerApp
         public string UserName { get; } = userName;
         public string Email { get; } = email;
         public string Password { get; set; } = password;
-        public ClientMe Profile => new(UserName, Email, IsActive: true, HasClaimedFreeTrial: false, CanClaimFreeTrial: false);
+        public ClientMe Profile => new(UserName, Email, IsActive: true, HasClaimedFreeTrial: false, CanClaimFreeTrial: true);
         public List<ClientDevice> Devices { get; } = [];
         public List<ServerCommonAddress> Addresses { get; } = [];
         public List<(PaymentOrder Order, PaymentOrderSummary Summary)> Orders { get; } = [];

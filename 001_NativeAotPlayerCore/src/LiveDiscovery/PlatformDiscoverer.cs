@@ -95,7 +95,7 @@ public abstract class PlatformDiscovererBase : IPlatformDiscoverer
 
     /// <summary>
     /// Reports the room URL as the final URL, with no candidates or title. The code and message are
-    /// folded into the diagnostics ErrorCode text as "Code: message".
+    /// folded into the diagnostics Error text as "Code: message".
     /// </summary>
     protected static DiscoveryResult Failure(LiveRoomAddress room, string message,
         PlaybackErrorCode errorCode = PlaybackErrorCode.BrowserCaptureFailed,

@@ -49,6 +49,9 @@ public partial class App : Microsoft.UI.Xaml.Application, IAsyncDisposable, IXam
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
         _runtime.Logger.Info("应用启动：开始创建主窗口。");
+        // Application.Start ends the event loop when the last window closes; the exit work started
+        // from Closed runs on this loop, so it lasts until ShutdownAndExitAsync's own Exit().
+        DispatcherShutdownMode = DispatcherShutdownMode.OnExplicitShutdown;
         _window = new MainWindow(
             _runtime.Coordinator,
             _runtime.MediaPlayer,

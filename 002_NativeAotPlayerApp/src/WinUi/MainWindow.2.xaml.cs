@@ -467,20 +467,24 @@ internal partial class MainWindow : Window, IAsyncDisposable
             PlayerShellPage.Help => "About",
             _ => "Playback"
         };
+        ReloadPageData(args.Page);
+    }
 
+    private void ReloadPageData(PlayerShellPage page)
+    {
         // Promotion, orders and balance data are reloaded each time their page is opened. The
         // reload is fire-and-forget, so navigation does not wait for it.
-        if (args.Page == PlayerShellPage.Promotion)
+        if (page == PlayerShellPage.Promotion)
         {
             _ = PromotionCenter.RefreshAsync();
         }
 
-        if (args.Page == PlayerShellPage.Orders)
+        if (page == PlayerShellPage.Orders)
         {
             _ = MyOrdersCenter.RefreshAsync();
         }
 
-        if (args.Page == PlayerShellPage.Balance)
+        if (page == PlayerShellPage.Balance)
         {
             _ = BalanceCenter.RefreshAsync();
         }

@@ -110,6 +110,9 @@ internal partial class MainWindow
             SaveCommonAddressCheckBox.IsChecked = false;
             SetLicenseStatus("未登录", "尚未登录", "尚未登录", "请登录后查询授权", AuthorizationStatusTier.None, false, "登录后查看授权");
             SetFreeTrialButtonVisible(false);
+            MyOrdersCenter.Reset();
+            BalanceCenter.Reset();
+            PromotionCenter.Reset();
             // The login gate is applied before the snapshot and history reloads so those views are
             // rebuilt in the logged-out state.
             ApplyLoginGateState();

@@ -309,6 +309,9 @@ partial class MainWindow
     {
         CloseCommonAddressWindow();
         _currentPage = page;
+        // A page opened from code is shown and loaded as choosing it in 播放辅助 does.
+        ShowTab("Playback");
         ModernPlayerShell.NavigateTo(GetModernPage(page));
+        ReloadPageData(GetModernPage(page));
     }
 }

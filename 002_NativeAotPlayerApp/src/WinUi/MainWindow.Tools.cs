@@ -34,16 +34,23 @@ internal partial class MainWindow
             return;
         }
 
+        // 播放辅助 is the shell's playback page.
+        if (tab == "Playback")
+        {
+            NavigateToPage("Playback");
+            return;
+        }
+
+        ShowTab(tab);
+    }
+
+    private void ShowTab(string tab)
+    {
         HomeTabButton.IsChecked = tab == "Home";
         PlaybackTabButton.IsChecked = tab == "Playback";
         ToolsTabButton.IsChecked = tab == "Tools";
         HomePanel.Visibility = tab == "Home" ? Visibility.Visible : Visibility.Collapsed;
         ToolsPanel.Visibility = tab == "Tools" ? Visibility.Visible : Visibility.Collapsed;
-        // 播放辅助 is the shell's playback page.
-        if (tab == "Playback")
-        {
-            NavigateToPage("Playback");
-        }
     }
 
     private void AdminButton_Click(object sender, RoutedEventArgs args)
@@ -53,9 +60,8 @@ internal partial class MainWindow
 
     private async void PasteButton_Click(object sender, RoutedEventArgs args)
     {
-        var previous = UrlTextBox.Text;
         await PasteClipboardUrlAsync(showUnavailableMessage: true, suggestOnly: false);
-        if (UrlTextBox.Text != previous)
+        if (UrlTextBox.Text != UrlInput.Text)
         {
             UrlInput.Text = UrlTextBox.Text;
         }
@@ -105,6 +111,7 @@ internal partial class MainWindow
         }
 
         SetPlaybackAddress(address);
+        NavigateToPage("Playback");
         StartOpen();
     }
 }
