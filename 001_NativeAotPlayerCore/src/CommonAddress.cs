@@ -181,20 +181,8 @@ public sealed class CommonAddressStore(string? path = null)
 
     private void SaveFile(CommonAddressFile file)
     {
-        var directory = Path.GetDirectoryName(_path);
-        if (string.IsNullOrWhiteSpace(directory)) throw new InvalidOperationException("常用地址文件目录无效。");
-        Directory.CreateDirectory(directory);
-        var json = JsonSerializer.Serialize(file, CommonAddressJsonContext.Default.CommonAddressFile);
-        var tempPath = $"{_path}.{Guid.NewGuid():N}.tmp";
-        try
-        {
-            File.WriteAllText(tempPath, json);
-            File.Move(tempPath, _path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(tempPath)) File.Delete(tempPath);
-        }
+        AppDataFile.WriteAllText(_path, JsonSerializer.Serialize(file, CommonAddressJsonContext.Default.CommonAddressFile),
+            "常用地址文件目录无效。");
     }
 
     private static string NormalizeAccountName(string? accountName)

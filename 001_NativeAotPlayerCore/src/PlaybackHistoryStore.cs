@@ -98,23 +98,8 @@ public sealed class PlaybackHistoryStore
 
     private void SaveFile(PlaybackHistoryFile file)
     {
-        var directory = Path.GetDirectoryName(_path);
-        if (string.IsNullOrWhiteSpace(directory)) throw new InvalidOperationException("播放历史文件目录无效。");
-        Directory.CreateDirectory(directory);
-        var json = JsonSerializer.Serialize(file, PlaybackHistoryJsonContext.Default.PlaybackHistoryFile);
-        // Writing to a unique temp file and then moving it over the target replaces the history in
-        // one step, so readers never see a half-written file; the finally removes the temp if the
-        // move fails.
-        var temp = $"{_path}.{Guid.NewGuid():N}.tmp";
-        try
-        {
-            File.WriteAllText(temp, json);
-            File.Move(temp, _path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temp)) File.Delete(temp);
-        }
+        AppDataFile.WriteAllText(_path, JsonSerializer.Serialize(file, PlaybackHistoryJsonContext.Default.PlaybackHistoryFile),
+            "播放历史文件目录无效。");
     }
 
     private static string NormalizeAccountName(string accountName)

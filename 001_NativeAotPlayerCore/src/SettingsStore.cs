@@ -52,13 +52,14 @@ public sealed class SettingsStore
 internal static class AppDataFile
 {
     /// <summary>
-    /// Writes a unique temp file and moves it over the target, so readers never see a half-written
-    /// file; the finally removes the temp if the move fails.
+    /// Writing to a unique temp file and then moving it over the target replaces the file in one
+    /// step, so readers never see a half-written file; the finally removes the temp if the move
+    /// fails. A path without a folder throws InvalidOperationException with the given message.
     /// </summary>
-    public static void WriteAllText(string path, string text)
+    public static void WriteAllText(string path, string text, string invalidDirectoryMessage = "数据文件目录无效。")
     {
         var directory = Path.GetDirectoryName(path);
-        if (string.IsNullOrWhiteSpace(directory)) throw new InvalidOperationException("数据文件目录无效。");
+        if (string.IsNullOrWhiteSpace(directory)) throw new InvalidOperationException(invalidDirectoryMessage);
         Directory.CreateDirectory(directory);
         var temp = $"{path}.{Guid.NewGuid():N}.tmp";
         try
