@@ -46,17 +46,16 @@ public static class LicenseServerApp
         var refreshTokens = new ConcurrentDictionary<string, Session>();
         long analyticsEvents = 0;
 
-        string SendCode(string purpose, string email)
+        void SendCode(string purpose, string email)
         {
             var code = RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
             codes[purpose + ":" + email] = code;
             console.WriteLine($"{purpose} code for {email}: {code}");
-            return code;
         }
 
+        // Removes the code only when it matches, in one step.
         bool TakeCode(string purpose, string email, string code) =>
-            codes.TryGetValue(purpose + ":" + email, out var expected) && expected == code
-            && codes.TryRemove(purpose + ":" + email, out _);
+            codes.TryRemove(KeyValuePair.Create(purpose + ":" + email, code));
 
         Account? FindAccount(string nameOrEmail) => accounts.Values.FirstOrDefault(account =>
             string.Equals(account.UserName, nameOrEmail, StringComparison.OrdinalIgnoreCase)

@@ -1,5 +1,6 @@
 using NativeAotPlayer.Core;
 using NativeAotPlayer.Core.Extraction;
+using NativeAotPlayer.Core.LiveDiscovery;
 using static NativeAotPlayer.App.Media.FfmpegNative;
 
 namespace NativeAotPlayer.App.Media;
@@ -10,8 +11,6 @@ namespace NativeAotPlayer.App.Media;
 /// </summary>
 internal sealed unsafe class FfmpegStreamReader : IDisposable
 {
-    private const string UserAgent =
-        "Mozilla/5.0 (Windows NT 10.0; Win64; x64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/125.0.0.0 Safari/537.36";
     private readonly FfmpegInterruptState _interrupt = new();
     private nint _format;
     private nint _codec;
@@ -58,7 +57,7 @@ internal sealed unsafe class FfmpegStreamReader : IDisposable
         *(nint*)(_format + Layout.FormatInterruptCallback + sizeof(nint)) = _interrupt.Opaque;
         nint options = 0;
         av_dict_set(ref options, "headers", $"Referer: {MediaUrlPolicy.RefererForMedia(uri)}\r\n", 0);
-        av_dict_set(ref options, "user_agent", UserAgent, 0);
+        av_dict_set(ref options, "user_agent", RoomPageDiscoverer.DesktopUserAgent, 0);
         // On failure avformat_open_input frees the context and sets it to zero.
         var result = avformat_open_input(ref _format, uri.AbsoluteUri, 0, ref options);
         av_dict_free(ref options);

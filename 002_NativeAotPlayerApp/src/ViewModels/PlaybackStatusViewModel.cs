@@ -87,8 +87,10 @@ internal sealed class PlaybackStatusViewModel
         OnChanged();
     }
 
+    /// <summary>The window calls this and UpdateLicenseInfo on every snapshot; unchanged values raise no Changed.</summary>
     internal void SetStreamTitle(string? pageTitle, string? commonAddressName)
     {
+        if (_pageTitle == pageTitle && _commonAddressName == commonAddressName) return;
         _pageTitle = pageTitle;
         _commonAddressName = commonAddressName;
         OnChanged();
@@ -96,6 +98,8 @@ internal sealed class PlaybackStatusViewModel
 
     internal void UpdateLicenseInfo(LicenseSummary? license, bool calendarLicenseActive, long licenseTimedRemainingSeconds)
     {
+        if (_license == license && _calendarLicenseActive == calendarLicenseActive
+            && _licenseTimedRemainingSeconds == licenseTimedRemainingSeconds) return;
         _license = license;
         _calendarLicenseActive = calendarLicenseActive;
         _licenseTimedRemainingSeconds = licenseTimedRemainingSeconds;
