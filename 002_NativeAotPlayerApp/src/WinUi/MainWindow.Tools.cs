@@ -60,10 +60,18 @@ internal partial class MainWindow
 
     private async void PasteButton_Click(object sender, RoutedEventArgs args)
     {
+        // The paste fills the emptied playback box only when it takes a link, also one equal to the
+        // current address; otherwise that address is put back and the tools box keeps its text.
+        var playbackAddress = UrlTextBox.Text;
+        UrlTextBox.Text = string.Empty;
         await PasteClipboardUrlAsync(showUnavailableMessage: true, suggestOnly: false);
-        if (UrlTextBox.Text != UrlInput.Text)
+        if (UrlTextBox.Text.Length > 0)
         {
             UrlInput.Text = UrlTextBox.Text;
+        }
+        else
+        {
+            UrlTextBox.Text = playbackAddress;
         }
     }
 
