@@ -100,6 +100,19 @@ public class MediaRulesTests
         Assert.Equal(-(expectedSourceFrames - 1) * 10, samples[(expectedOutputFrames - 1) * 2 + 1]);
     }
 
+    [Fact]
+    public void Clock_pacer_lets_a_write_above_the_pacing_limit_but_within_the_cap_into_an_empty_queue()
+    {
+        // Pacing limit 2 × 256 × 4 = 2048 bytes, capacity cap 8192 bytes; the write is 4096 bytes.
+        AudioClockPacer pacer = new(sampleFrameBytes: 4, samplesPerQueueFrame: 256, pacingTargetFrameCount: 2, maximumQueueFrameCount: 8);
+        AudioRingBuffer queue = new(capacity: 2048, sampleFrameBytes: 4);
+        using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(5));
+
+        pacer.WaitForSpace(queue, 4096, timeout.Token);
+
+        Assert.True(queue.Capacity >= 4096);
+    }
+
     private static FfmpegVideoFrame Frame() => new(2, 1, new byte[8]);
 
     [Fact]

@@ -47,7 +47,7 @@ internal sealed class AudioClockPacer
 
         bool waited = false;
         long start = 0;
-        while (queue.Count + incomingBytes > _maximumQueueBytes ||
+        while (queue.Count + incomingBytes > Math.Max(_maximumQueueBytes, incomingBytes) ||
                queue.Count + incomingBytes > queue.Capacity) {
             cancellationToken.ThrowIfCancellationRequested();
             int currentCount = queue.Count;
