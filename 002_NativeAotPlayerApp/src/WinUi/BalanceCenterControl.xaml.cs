@@ -101,7 +101,7 @@ public sealed partial class BalanceCenterControl : UserControl
         // Zero-timeout wait: a click or refresh that arrives while another load is running is
         // dropped, not queued, so only one request pair is ever in flight and page numbers cannot
         // interleave.
-        if (!await _operationLock.WaitAsync(0, _lifetimeToken)) return;
+        if (!await _operationLock.WaitAsync(0)) return;
 
         try
         {
