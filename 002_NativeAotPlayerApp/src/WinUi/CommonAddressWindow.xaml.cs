@@ -207,7 +207,16 @@ internal partial class CommonAddressWindow : Window, IDisposable
                 var created = _store.Add(_accountName, name, url);
                 if (_saveAddressToServer is not null)
                 {
-                    created = await _saveAddressToServer(created, CancellationToken.None);
+                    try
+                    {
+                        created = await _saveAddressToServer(created, CancellationToken.None);
+                    }
+                    catch (LicenseClientException)
+                    {
+                        // The server refused the record, so the local copy is removed again.
+                        _store.Delete(_accountName, created.Id);
+                        throw;
+                    }
                     // Overwrites the locally added record with the server's version.
                     _store.Put(_accountName, created);
                 }
@@ -308,12 +317,13 @@ internal partial class CommonAddressWindow : Window, IDisposable
             {
                 await _deleteAddressFromServer(deleted, CancellationToken.None);
             }
-            _store.Delete(_accountName, _selectedAddressId);
+            _store.Delete(_accountName, deleted.Id);
             _addresses.RemoveAt(selectedIndex);
             _selectedAddressId = null;
             if (_addresses.Count == 0)
             {
                 // With nothing left, the form is reset to new-entry mode instead of selecting.
+                RefreshList();
                 BeginNew();
             }
             else
