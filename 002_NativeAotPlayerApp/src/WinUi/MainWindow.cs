@@ -104,6 +104,7 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
     {
         _ignoreMonoAudioToggle = true;
         PlaybackMonoAudioSwitch.IsOn = value;
+        PlayerMonoChannelSwitch.IsOn = value;
         _ignoreMonoAudioToggle = false;
         SynchronizeModernPlaybackSettings();
     }
