@@ -218,9 +218,16 @@ public sealed partial class MyOrdersControl : UserControl
         }
 
         // Serializes every page load, so a refresh and a "load more" never interleave their writes
-        // to _orders and _page. If the lifetime token cancels while waiting, WaitAsync throws
-        // before the try, so nothing is rendered.
-        await _operationLock.WaitAsync(_lifetimeToken);
+        // to _orders and _page. If the lifetime token cancels while waiting, nothing is rendered.
+        try
+        {
+            await _operationLock.WaitAsync(_lifetimeToken);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
         try
         {
             SetBusy(true, showLoading, append);
