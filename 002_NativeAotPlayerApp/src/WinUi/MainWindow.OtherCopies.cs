@@ -90,7 +90,7 @@ internal partial class MainWindow
         }
     }
 
-    // From MainWindow.3.xaml.cs: clear local data; the settings page uses DeleteLocalData_Click.
+    // From MainWindow.EventHandlers.cs: clear local data; the settings page uses DeleteLocalData_Click.
     private async void ClearLocalDataButton_Click(object sender, RoutedEventArgs args)
     {
         // Clearing runs in a fixed order: history, common addresses, persisted logs, then consent
@@ -110,7 +110,7 @@ internal partial class MainWindow
         SetStatus("本地使用数据已清除。");
     }
 
-    // From MainWindow.3.xaml.cs: change password; the account page uses ChangePassword_Click.
+    // From MainWindow.EventHandlers.cs: change password; the account page uses ChangePassword_Click.
     private async void ChangePasswordButton_Click(object sender, RoutedEventArgs args)
     {
         var currentPassword = ShowPasswordPromptDialog("修改密码", "请输入当前密码。", false, out var currentPasswordText);
@@ -154,7 +154,7 @@ internal partial class MainWindow
         });
     }
 
-    // From MainWindow.2.cs: change password; the account page uses ChangePassword_Click.
+    // From MainWindow.AccountSummary.cs: change password; the account page uses ChangePassword_Click.
     private async Task ChangePasswordAsync(CancellationToken cancellationToken)
     {
         var current = new PasswordBox { PlaceholderText = "当前密码", Style = (Style)Application.Current.Resources["BelvoDexTextBoxStyle"] };
@@ -177,7 +177,7 @@ internal partial class MainWindow
         SetStatus("密码已修改，请使用新密码登录。");
     }
 
-    // From MainWindow.3.xaml.cs: device management; ShowDeviceManagementDialogAsync now runs ManageDevicesAsync.
+    // From MainWindow.EventHandlers.cs: device management; ShowDeviceManagementDialogAsync now runs ManageDevicesAsync.
     private async Task ShowDeviceManagementDialogAsync()
     {
         await RunLicenseOperationAsync("正在加载设备...", async cancellationToken =>
@@ -205,7 +205,7 @@ internal partial class MainWindow
         }, false, null);
     }
 
-    // From MainWindow.3.xaml.cs: logout; logout goes through ConfirmAndLogoutAsync and RunLogoutAsync.
+    // From MainWindow.EventHandlers.cs: logout; logout goes through ConfirmAndLogoutAsync and RunLogoutAsync.
     private async void LogoutButton_Click(object sender, RoutedEventArgs args)
     {
         // Logging out while starting, playing or paused asks for confirmation first; declining
@@ -249,7 +249,7 @@ internal partial class MainWindow
         NavigateToPage(LoginPageName);
     }
 
-    // From MainWindow.3.xaml.cs: device status; DeviceStatusButton uses ShowStatusDetail_Click.
+    // From MainWindow.EventHandlers.cs: device status; DeviceStatusButton uses ShowStatusDetail_Click.
     private async void DeviceStatusButton_Click(object sender, RoutedEventArgs args)
     {
         try
