@@ -126,11 +126,11 @@ public sealed class DouyinDiscoverer : PlatformDiscovererBase
         cancellationToken = timeout.Token;
         try
         {
-            (HttpResponseMessage Response, string Text) cdp = await GetPageAsync(room, context,
+            (HttpResponseMessage Response, string Text) page = await GetPageAsync(room, context,
                 "Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/125.0.0.0 Safari/537.36",
                 "https://www.douyin.com/", cancellationToken).ConfigureAwait(false);
-            using HttpResponseMessage response = cdp.Response;
-            string text = cdp.Text;
+            using HttpResponseMessage response = page.Response;
+            string text = page.Text;
             // Uses the address after redirects as the base for resolving relative stream URLs,
             // falling back to the room URL.
             string finalUrl = response.RequestMessage?.RequestUri?.ToString() ?? room.Url;

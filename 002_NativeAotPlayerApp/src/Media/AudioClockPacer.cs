@@ -19,16 +19,16 @@ internal sealed class AudioClockPacer
     {
         if (sampleFrameBytes <= 0) throw new ArgumentOutOfRangeException(nameof(sampleFrameBytes));
         if (pacingTargetFrameCount <= 0) throw new ArgumentOutOfRangeException(nameof(pacingTargetFrameCount));
-        int hardwareMaximum = maximumQueueFrameCount ?? pacingTargetFrameCount;
+        int maximumCapacityFrameCount = maximumQueueFrameCount ?? pacingTargetFrameCount;
         // The hard capacity cap must not be below the pacing limit, so growth always has room up
         // to that limit.
-        if (hardwareMaximum < pacingTargetFrameCount) throw new ArgumentOutOfRangeException(nameof(maximumQueueFrameCount));
+        if (maximumCapacityFrameCount < pacingTargetFrameCount) throw new ArgumentOutOfRangeException(nameof(maximumQueueFrameCount));
         if (samplesPerQueueFrame <= 0) throw new ArgumentOutOfRangeException(nameof(samplesPerQueueFrame));
 
         // Pacing limit in bytes. For example, 4-byte frames × 1024 samples × 8 queue frames gives
         // 32768.
         _maximumQueueBytes = checked(sampleFrameBytes * samplesPerQueueFrame * pacingTargetFrameCount);
-        _maximumCapacityBytes = checked(sampleFrameBytes * samplesPerQueueFrame * hardwareMaximum);
+        _maximumCapacityBytes = checked(sampleFrameBytes * samplesPerQueueFrame * maximumCapacityFrameCount);
     }
 
     public long WaitCount => Interlocked.Read(ref _waitCount);

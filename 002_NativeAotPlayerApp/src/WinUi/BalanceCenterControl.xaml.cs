@@ -221,7 +221,7 @@ public sealed partial class BalanceCenterControl : UserControl
 
     private Border CreateTransactionCard(BalanceTransaction transaction)
     {
-        Style? bodyTextStyle = TryGetResource<Style>("BelvoDexCaptionTextStyle");
+        Style? captionStyle = TryGetResource<Style>("BelvoDexCaptionTextStyle");
 
         var content = new StackPanel { Spacing = 6 };
 
@@ -255,7 +255,7 @@ public sealed partial class BalanceCenterControl : UserControl
             Text = BeijingTime.ToBeijing(transaction.CreatedAt).ToString("yyyy-MM-dd HH:mm"),
             VerticalAlignment = VerticalAlignment.Center
         };
-        if (bodyTextStyle is not null) createdText.Style = bodyTextStyle;
+        if (captionStyle is not null) createdText.Style = captionStyle;
         secondRow.Children.Add(createdText);
         // Zero counts as positive, so it shows as "+0.00" in the success colour.
         bool isPositive = transaction.Amount >= 0;
@@ -279,7 +279,7 @@ public sealed partial class BalanceCenterControl : UserControl
             Text = $"变动后余额 ¥{transaction.BalanceAfter:0.00}",
             TextWrapping = TextWrapping.Wrap
         };
-        if (bodyTextStyle is not null) balanceAfterText.Style = bodyTextStyle;
+        if (captionStyle is not null) balanceAfterText.Style = captionStyle;
         content.Children.Add(balanceAfterText);
 
         var card = new Border

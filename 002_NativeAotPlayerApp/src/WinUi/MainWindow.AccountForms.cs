@@ -566,8 +566,8 @@ internal partial class MainWindow : Window, IAsyncDisposable
                     : null;
                 // The licence is refreshed before payment plans and navigation, so the gate state
                 // applied below reflects the new account.
-                var offlineStatus = await RefreshLicenseAsync(cancellationToken);
-                await SyncAssignedPromotionMessagesAsync(offlineStatus, cancellationToken);
+                var license = await RefreshLicenseAsync(cancellationToken);
+                await SyncAssignedPromotionMessagesAsync(license, cancellationToken);
                 await RefreshPaymentProductsAsync(cancellationToken);
                 RunOnUi(() =>
                 {

@@ -527,9 +527,9 @@ internal sealed partial class MainWindow
                     await OpenStepRechargeAsync(product, timedHours, suggestion);
                 }
             }
-            catch (Exception exception2) when (exception2 is LicenseClientException or HttpRequestException or JsonException)
+            catch (Exception suggestionException) when (suggestionException is LicenseClientException or HttpRequestException or JsonException)
             {
-                _logger.Error("余额不足后重新获取充值建议失败。", exception2);
+                _logger.Error("余额不足后重新获取充值建议失败。", suggestionException);
             }
         }
         catch (LicenseClientException exception)

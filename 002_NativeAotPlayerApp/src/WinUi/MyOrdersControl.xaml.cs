@@ -787,7 +787,7 @@ public sealed partial class MyOrdersControl : UserControl
         }
 
         // A missing duration value is shown as "灵活"; an unknown unit is shown as "有效期".
-        string amount = order.DurationValue?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "灵活";
+        string durationValue = order.DurationValue?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "灵活";
         string unit = (PaymentDurationUnit?)order.DurationUnit switch
         {
             PaymentDurationUnit.Minutes => "分钟",
@@ -797,7 +797,7 @@ public sealed partial class MyOrdersControl : UserControl
             PaymentDurationUnit.Years => "年",
             _ => "有效期"
         };
-        return $"有效期授权 · {amount} {unit}";
+        return $"有效期授权 · {durationValue} {unit}";
     }
 
     private static string FormatOrderMeta(PaymentOrderSummary order)

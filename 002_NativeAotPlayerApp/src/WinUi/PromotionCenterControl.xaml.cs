@@ -23,7 +23,7 @@ public sealed partial class PromotionCenterControl : UserControl
     private AppLogger? _logger;
     private Action<string>? _setStatus;
     private CancellationToken _lifetimeToken;
-    private ReferralOverview? _points;
+    private ReferralOverview? _referralOverview;
     private MarketingPointsOverview? _marketingPoints;
     private CommissionOverview? _finance;
     private PromotionTasksOverview? _tasks;
@@ -55,16 +55,16 @@ public sealed partial class PromotionCenterControl : UserControl
     /// visible.
     /// </summary>
     internal Task RefreshAsync() =>
-        _points is not null && DateTimeOffset.UtcNow - _lastLoadedAt < s_cacheLifetime
+        _referralOverview is not null && DateTimeOffset.UtcNow - _lastLoadedAt < s_cacheLifetime
             ? Task.CompletedTask
-            : RefreshCoreAsync(_points is null);
+            : RefreshCoreAsync(_referralOverview is null);
 
     /// <summary>
     /// A background preload never shows the loading panel. It fetches when there is no data yet or
     /// when the cache has expired.
     /// </summary>
     internal Task PreloadAsync() =>
-        _points is null || DateTimeOffset.UtcNow - _lastLoadedAt >= s_cacheLifetime
+        _referralOverview is null || DateTimeOffset.UtcNow - _lastLoadedAt >= s_cacheLifetime
             ? RefreshCoreAsync(false)
             : Task.CompletedTask;
 
@@ -74,7 +74,7 @@ public sealed partial class PromotionCenterControl : UserControl
     /// </summary>
     internal void Reset()
     {
-        _points = null;
+        _referralOverview = null;
         _marketingPoints = null;
         _finance = null;
         _referralLink = null;
@@ -217,7 +217,7 @@ public sealed partial class PromotionCenterControl : UserControl
     }
 
     private async void RefreshButton_Click(object sender, RoutedEventArgs args) =>
-        await RefreshCoreAsync(_points is null);
+        await RefreshCoreAsync(_referralOverview is null);
 
     /// <summary>
     /// One pass that loads everything, guarded by the shared lock. Referral, points, commission,
@@ -247,9 +247,9 @@ public sealed partial class PromotionCenterControl : UserControl
             var weeklyReportTask = TryGetOptionalAsync(() => _licenseClient.GetPromotionWeeklyReportAsync(_lifetimeToken), "读取推广周报");
             var partnershipTask = TryGetOptionalPartnershipAsync();
             var referral = await _licenseClient.GetReferralOverviewAsync(_lifetimeToken);
-            // _points is set before the points request is awaited. If that request then fails, the
+            // _referralOverview is set before the points request is awaited. If that request then fails, the
             // cache check in RefreshAsync already sees data while _lastLoadedAt is still old.
-            _points = referral;
+            _referralOverview = referral;
             _marketingPoints = await pointsTask;
             ApplyPoints(referral, _marketingPoints, await referralLinkTask);
             // Commission overview, tier and withdrawals are awaited one after another. A failure
@@ -335,7 +335,7 @@ public sealed partial class PromotionCenterControl : UserControl
     {
         // A guard in addition to the hidden button. Without loaded data, or when commission is
         // disabled, the commission module cannot be opened.
-        if (_points?.CommissionEnabled == true)
+        if (_referralOverview?.CommissionEnabled == true)
         {
             ShowModule(invitation: false);
         }
@@ -648,13 +648,13 @@ public sealed partial class PromotionCenterControl : UserControl
     /// </summary>
     private void CopyShareButton_Click(object sender, RoutedEventArgs args)
     {
-        if (_points is null || string.IsNullOrWhiteSpace(_points.ReferralCode))
+        if (_referralOverview is null || string.IsNullOrWhiteSpace(_referralOverview.ReferralCode))
         {
             _setStatus?.Invoke("推荐信息尚未加载，请先刷新。");
             return;
         }
 
-        var copy = BuildShareCopy(_referralLink, _points.ReferralCode);
+        var copy = BuildShareCopy(_referralLink, _referralOverview.ReferralCode);
         if (TryCopyText(copy))
         {
             ShareHintText.Text = "分享文案已复制，去发送给好友吧。";
@@ -664,13 +664,13 @@ public sealed partial class PromotionCenterControl : UserControl
 
     private void CopyReferralCodeButton_Click(object sender, RoutedEventArgs args)
     {
-        if (string.IsNullOrWhiteSpace(_points?.ReferralCode))
+        if (string.IsNullOrWhiteSpace(_referralOverview?.ReferralCode))
         {
             _setStatus?.Invoke("推荐码尚未加载，请先刷新。");
             return;
         }
 
-        if (TryCopyText(_points.ReferralCode))
+        if (TryCopyText(_referralOverview.ReferralCode))
         {
             ShareHintText.Text = "推荐码已复制。";
             _setStatus?.Invoke("推荐码已复制。");
@@ -759,7 +759,7 @@ public sealed partial class PromotionCenterControl : UserControl
 
         // Every material is listed with the same generated share text, not with content of its
         // own.
-        var shareCopy = BuildShareCopy(_referralLink, _points?.ReferralCode ?? string.Empty);
+        var shareCopy = BuildShareCopy(_referralLink, _referralOverview?.ReferralCode ?? string.Empty);
         var summary = string.Join("\n", _materials.Items.Select(material =>
             $"{material.Title} · {GetPromotionMaterialTypeLabel(material.Type)}\n{shareCopy}"));
         await ShowMessageAsync("推广素材", summary);
@@ -900,7 +900,7 @@ public sealed partial class PromotionCenterControl : UserControl
         {
             await ShowMessageAsync(
                 "我的邀请",
-                BuildShareCopy(_referralLink, _points?.ReferralCode ?? string.Empty) +
+                BuildShareCopy(_referralLink, _referralOverview?.ReferralCode ?? string.Empty) +
                 "\n\n还没有可展示的邀请记录。好友完成有效付费后，这里会显示脱敏进度。");
             return;
         }
@@ -910,7 +910,7 @@ public sealed partial class PromotionCenterControl : UserControl
             $"T{referral.CurrentTier} · {referral.CurrentRatePercent:0.##}%"));
         await ShowMessageAsync(
             "我的邀请",
-            BuildShareCopy(_referralLink, _points?.ReferralCode ?? string.Empty) +
+            BuildShareCopy(_referralLink, _referralOverview?.ReferralCode ?? string.Empty) +
             "\n\n已返回的直接邀请进度：\n" + message + "\n\n更多注册状态和逐笔贡献以平台明细为准。");
     }
 
