@@ -16,7 +16,7 @@ using NativeAotPlayer.Core.Licensing;
 using NativeAotPlayer.Core.Logging;
 using Windows.Storage;
 using Windows.UI;
-using MuxInMemoryRandomAccessStream = global::Windows.Storage.Streams.InMemoryRandomAccessStream;
+using Windows.Storage.Streams;
 
 namespace NativeAotPlayer.App.WinUi;
 
@@ -700,7 +700,7 @@ public sealed partial class BalanceRechargeControl : UserControl
 
     private static async Task SetImageSourceAsync(Image image, byte[] data, int decodePixelHeight)
     {
-        using var stream = new MuxInMemoryRandomAccessStream();
+        using var stream = new InMemoryRandomAccessStream();
         await stream.WriteAsync(data.AsBuffer());
         // The stream must be rewound after writing. Otherwise decoding starts at the end and reads
         // no data.
