@@ -41,7 +41,7 @@ internal partial class MainWindow
         // A declared length over 8 MiB (8 × 1024 × 1024 = 8,388,608 bytes) is rejected before any
         // body is read. A missing length compares as false and falls through to the streaming
         // check below.
-        if (response.Content.Headers.ContentLength > 8L * 1024 * 1024)
+        if (response.Content.Headers.ContentLength > MaxAnnouncementImageBytes)
         {
             throw new InvalidDataException("公告图片超过大小限制。");
         }
@@ -60,7 +60,7 @@ internal partial class MainWindow
             // The limit is checked before each write, so the buffer never grows past 8 MiB even
             // when the server sends no length or a wrong one. A body of exactly 8,388,608 bytes is
             // accepted; one more byte throws.
-            if (output.Length + bytesRead > 8L * 1024 * 1024)
+            if (output.Length + bytesRead > MaxAnnouncementImageBytes)
             {
                 throw new InvalidDataException("公告图片超过大小限制。");
             }
