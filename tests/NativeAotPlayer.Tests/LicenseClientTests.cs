@@ -105,7 +105,7 @@ public sealed class LicenseClientTests(LicenseServerFixture server) : IClassFixt
         var order = await client.CreatePaymentOrderAsync(product.ProductCode, null, default);
         var polled = await client.GetPaymentOrderAsync(order.OrderId, default);
 
-        Assert.Equal((PaymentOrderStatus.Pending, (DateTime?)null, product.Amount), (polled.Status, polled.PaidAt, (decimal?)polled.TotalFee));
+        Assert.Equal((PaymentOrderStatus.Pending, (DateTime?)null, product.Amount), (polled.Status, polled.PaidAt, polled.TotalFee));
         var purchase = await Assert.ThrowsAsync<LicenseClientException>(
             () => client.PurchaseWithBalanceAsync(product.ProductCode, null, default));
         Assert.Equal("Licensing:InsufficientBalance", purchase.ApiCode);

@@ -1350,8 +1350,8 @@ public sealed class LicenseClient : IDisposable
             cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         var payload = await response.Content.ReadAsStringAsync(cancellationToken);
-        var result = JsonSerializer.Deserialize(payload, responseType);
-        return result ?? throw new LicenseClientException(response.StatusCode, "服务器返回了空响应。");
+        return JsonSerializer.Deserialize(payload, responseType)
+            ?? throw new LicenseClientException(response.StatusCode, "服务器返回了空响应。");
     }
 
     private async Task SendWithoutResponseAsync(

@@ -563,8 +563,7 @@ internal partial class MainWindow : Window, IAsyncDisposable
             return;
         }
 
-        PlayerLayoutMode layoutMode = PlayerUiPolicy.GetLayoutMode(contentWidth);
-        _layoutMode = layoutMode;
+        _layoutMode = PlayerUiPolicy.GetLayoutMode(contentWidth);
         LicenseStatusExpiryText.Visibility = Visibility.Visible;
     }
 
