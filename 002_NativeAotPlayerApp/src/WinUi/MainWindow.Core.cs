@@ -27,7 +27,7 @@ internal sealed partial class MainWindow
     {
         // Blank codes are stored as null, so ApplyPendingPurchaseSelection does nothing for them.
         _pendingPurchaseProductCode = string.IsNullOrWhiteSpace(productCode) ? null : productCode;
-        // 只切换购买页，不触碰 _pendingPlaybackUrl / _pendingRenderer / _pendingProxyMode。
+        // 只切换购买页，不触碰 _pendingPlaybackUrl。
         // 真正继续播放由 ResumePlaybackAfterPaymentIfNeeded 在标记 _paymentCompleted 后完成。
         NavigateToPage("License");
         // With no products loaded yet, the selection is applied later, after the refresh
@@ -123,7 +123,7 @@ internal sealed partial class MainWindow
         // 推荐原因属于个性化信息，收敛到产品状态文本里。
         PaymentProductStatusText.Text = reason;
 
-        // V2 埋点：方案推荐完成。reason 区分"按记录/频率/回退"三种路径，
+        // 埋点：方案推荐完成。reason 区分"按记录/频率/回退"三种路径，
         // 供后续分析推荐准确率；不携带任何用户标识或订单状态。
         TrackEvent("plan_recommendation_shown", new Dictionary<string, string>
         {
@@ -297,7 +297,7 @@ internal sealed partial class MainWindow
             }
 
             SetStatus("正在创建支付订单...");
-            // V2 埋点：购买有效意向始于"生成支付二维码"动作。product_type 区分
+            // 埋点：购买有效意向始于"生成支付二维码"动作。product_type 区分
             // 包时/包天，便于后续按转化路径统计；不携带订单号或用户标识。
             TrackEvent("payment_order_created", new Dictionary<string, string>
             {
@@ -436,7 +436,7 @@ internal sealed partial class MainWindow
             return false;
         }
 
-        // V2 埋点：用户选择超额方案且服务器要求分步充值（余额路径）。
+        // 埋点：用户选择超额方案且服务器要求分步充值（余额路径）。
         // can_purchase_with_balance 区分"余额可全额支付"与"仍需现金充值"两条子路径。
         TrackEvent("balance_flow_started", new Dictionary<string, string>
         {
@@ -470,7 +470,7 @@ internal sealed partial class MainWindow
             RequestedTheme = RootGrid.ActualTheme
         };
 
-        // V2 埋点：当服务器判定额度可全额支付时弹出确认弹窗。
+        // 埋点：当服务器判定额度可全额支付时弹出确认弹窗。
         // 与"现金兜底"分支的 shown 事件分开，便于分别统计两条子路径的转化。
         TrackEvent("balance_purchase_confirmation_shown", null);
         var result = await dialog.ShowAsync();

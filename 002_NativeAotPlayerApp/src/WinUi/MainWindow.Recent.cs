@@ -20,7 +20,7 @@ internal partial class MainWindow
             return;
         }
 
-        // Width breakpoints: 1200 gives 4 columns, 900 gives 3, 600 gives 2, and anything under
+        // Width breakpoints: 1180 gives 4 columns, 820 gives 3, 520 gives 2, and anything under
         // 520 gives 1.
         int columns = availableWidth switch
         {
