@@ -105,8 +105,8 @@ public sealed partial class BalanceCenterControl : UserControl
 
         try
         {
-            // The token may have been cancelled while waiting for the lock; stop before touching
-            // controls of a control that is being torn down.
+            // The lifetime may already have ended; stop before touching controls of a control that
+            // is being torn down.
             if (_lifetimeToken.IsCancellationRequested) return;
             SetBusy(true, showLoading, append);
 
