@@ -120,8 +120,8 @@ internal sealed partial class MainWindow : Window, IAsyncDisposable
             ? Visibility.Visible
             : Visibility.Collapsed;
         AudioExperimentNoticeText.Text = state.Notice;
-        // The left-level row's visibility follows the ShowRightLevel flag from the policy state.
-        LeftAudioLevelRow.Visibility = state.ShowRightLevel
+        // The right-level row shows only when the policy state asks for the right level.
+        RightAudioLevelRow.Visibility = state.ShowRightLevel
             ? Visibility.Visible
             : Visibility.Collapsed;
 
