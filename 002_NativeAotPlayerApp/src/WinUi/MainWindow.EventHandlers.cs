@@ -419,10 +419,10 @@ internal partial class MainWindow : Window, IAsyncDisposable
     private void SpeedButton_Click(object sender, RoutedEventArgs args)
     {
         // Speed cannot change in experimental audio mode; the button Tag is parsed with the
-        // current culture, so a tag like "1.05" depends on the decimal separator.
+        // invariant culture, so a tag like "1.05" reads the same whatever the decimal separator.
         if (_experimentalAudioMode || sender is not Button button
             || button.Tag is not string text
-            || !double.TryParse(text, out var speed))
+            || !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var speed))
         {
             return;
         }

@@ -7,6 +7,7 @@ using NativeAotPlayer.Core;
 using NativeAotPlayer.Core.Licensing;
 using NativeAotPlayer.Core.Playback;
 using System;
+using System.Globalization;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.System;
@@ -140,9 +141,9 @@ partial class MainWindow
         foreach (Button button in speedButtons)
         {
             // The button whose Tag parses to the current speed within 0.001 is highlighted.
-            // Invariant culture is not forced, so the tags must parse in the user's locale.
+            // The tags are parsed with the invariant culture, as the click handler parses them.
             if (button.Tag is string tag &&
-                double.TryParse(tag, out double speed) &&
+                double.TryParse(tag, NumberStyles.Float, CultureInfo.InvariantCulture, out double speed) &&
                 Math.Abs(speed - _playerSpeed) < 0.001)
             {
                 button.Style = (Style)Application.Current.Resources["BelvoDexPrimaryButtonStyle"];
